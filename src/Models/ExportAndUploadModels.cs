@@ -26,6 +26,14 @@ public sealed class ImportSheetPackage
     public List<SheetDiscussionExport> Discussions { get; set; } = new();
 }
 
+/// <summary>What one import source was: a single workbook, a folder or a zip.</summary>
+public enum ImportPreviewKind
+{
+    File,
+    Folder,
+    Zip
+}
+
 public sealed class ImportPreviewGroup
 {
     public ImportPreviewKind Kind { get; set; }

@@ -9,7 +9,7 @@ namespace SheetExplorer.Services;
 /// <summary>
 /// Abstraction over the operations SheetExplorer performs against the Smartsheet API.
 /// </summary>
-public interface ISmartsheetApiClient
+public partial interface ISmartsheetApiClient
 {
     /// <summary>
     /// Returns the account that the client is authenticated as.
@@ -47,41 +47,11 @@ public interface ISmartsheetApiClient
     /// <summary>Gets the indicators of a sheet.</summary>
     Task<SheetIndicators> GetSheetIndicatorsAsync(long sheetId, CancellationToken cancellationToken = default);
 
-    /// <summary>Indicates whether the sheet has forms.</summary>
-    Task<bool> SheetHasFormsAsync(long sheetId, CancellationToken cancellationToken = default);
-
     /// <summary>Lists the forms of a sheet.</summary>
     Task<IReadOnlyList<SheetFormInfo>> ListSheetFormsAsync(long sheetId, CancellationToken cancellationToken = default);
 
     /// <summary>Lists the forms linked to the given <paramref name="sheets"/> within the given <paramref name="workspaces"/>.</summary>
     Task<IReadOnlyList<SheetFormInfo>> ListLinkedFormsAsync(IReadOnlyList<WorkspaceInfo> workspaces, IReadOnlyList<SheetItem> sheets, CancellationToken cancellationToken = default);
-
-    /// <summary>Exports a sheet to Excel (.xlsx) and saves it to <paramref name="destinationPath"/>.</summary>
-    Task ExportSheetToExcelAsync(long sheetId, string destinationPath, CancellationToken cancellationToken = default);
-
-    /// <summary>Deletes a sheet.</summary>
-    Task DeleteSheetAsync(long sheetId, CancellationToken cancellationToken = default);
-
-    /// <summary>Deletes any item (a sheet, report, dashboard or form).</summary>
-    Task DeleteItemAsync(SheetItem item, CancellationToken cancellationToken = default);
-
-    /// <summary>Indicates whether an item still exists.</summary>
-    Task<bool> ItemExistsAsync(SheetItem item, CancellationToken cancellationToken = default);
-
-    /// <summary>Tries to restore a deleted item and indicates whether it succeeded.</summary>
-    Task<bool> TryRestoreDeletedItemAsync(SheetItem item, CancellationToken cancellationToken = default);
-
-    /// <summary>Lists all the workspaces of the account.</summary>
-    Task<IReadOnlyList<WorkspaceInfo>> ListWorkspacesAsync(CancellationToken cancellationToken = default);
-
-    /// <summary>Creates a workspace with the given name and returns it.</summary>
-    Task<WorkspaceInfo> CreateWorkspaceAsync(string name, CancellationToken cancellationToken = default);
-
-    /// <summary>Lists who has access to the item. If <paramref name="useWorkspace"/> is true, the shares of the parent workspace are listed instead.</summary>
-    Task<IReadOnlyList<ShareInfo>> ListSharesAsync(SheetItem item, bool useWorkspace, CancellationToken cancellationToken = default);
-
-    /// <summary>Shares the item with a user by email, with the given access level. If <paramref name="useWorkspace"/> is true, the share is made at the level of the parent workspace.</summary>
-    Task AddShareAsync(SheetItem item, bool useWorkspace, string email, string accessLevel, CancellationToken cancellationToken = default);
 
     /// <summary>Updates the access level of an existing share (by identifier).</summary>
     Task UpdateShareAsync(SheetItem item, bool useWorkspace, string shareId, string accessLevel, CancellationToken cancellationToken = default);
@@ -112,19 +82,4 @@ public interface ISmartsheetApiClient
 
     /// <summary>Backs up the indicated items as Excel (.xlsx).</summary>
     Task BackupSheetsAsync(IReadOnlyList<SheetItem> sheets, string overallZipPath, bool zipEachSheet, IProgress<string> progress = null, CancellationToken cancellationToken = default);
-
-    /// <summary>Deletes a workspace and <b>everything that is inside</b>.</summary>
-    Task DeleteWorkspaceAsync(long workspaceId, CancellationToken cancellationToken = default);
-
-    /// <summary>Imports an Excel (.xlsx) as a new sheet in the indicated workspace.</summary>
-    Task<SheetItem> ImportSheetFromExcelAsync(long workspaceId, string sheetName, string excelPath, CancellationToken cancellationToken = default);
-
-    /// <summary>Uploads a file as an attachment of the sheet.</summary>
-    Task UploadSheetAttachmentAsync(long sheetId, string filePath, CancellationToken cancellationToken = default);
-
-    /// <summary>Uploads the given attachments to an imported sheet.</summary>
-    Task RestoreImportedAttachmentsAsync(long sheetId, IReadOnlyList<string> attachmentPaths, CancellationToken cancellationToken = default);
-
-    /// <summary>Creates in the sheet a new discussion (with its comments).</summary>
-    Task AddSheetDiscussionAsync(long sheetId, SheetDiscussionExport discussion, CancellationToken cancellationToken = default);
 }

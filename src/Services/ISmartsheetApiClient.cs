@@ -9,77 +9,15 @@ namespace SheetExplorer.Services;
 /// Client for the service's web API used by the explorer views. Calls take a cancellation token,
 /// and failed responses surface as exceptions unless a member is documented to swallow them.
 /// </summary>
-public interface ISmartsheetApiClient
+public partial interface ISmartsheetApiClient
 {
-    /// <summary>
-    /// Details of the most recent Excel export, or null when none is recorded.
-    /// </summary>
-    ExcelExportResult? LastExcelExport { get; }
-
-    /// <summary>
-    /// Lists sheets, optionally scoped to a workspace and narrowed by search text, owner, update
-    /// filter, archived state and content type.
-    /// </summary>
-    Task<IReadOnlyList<SheetItem>> ListSheetsAsync(
-        long? workspaceId,
-        string? search,
-        string? ownerEmail,
-        IReadOnlyList<string>? selectedOwnerEmails = null,
-        SheetUpdateFilter? updateFilter = null,
-        bool showArchived = false,
-        string? contentType = null,
-        System.Threading.CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Lists a workspace's contents; the show flags choose which item kinds besides sheets are
-    /// included.
-    /// </summary>
-    Task<WorkspaceContents> ListWorkspaceContentsAsync(
-        long workspaceId,
-        bool showReports,
-        bool showDashboards,
-        bool showTemplates,
-        string? search = null,
-        string? ownerEmail = null,
-        IReadOnlyList<string>? selectedOwnerEmails = null,
-        SheetUpdateFilter? updateFilter = null,
-        bool showArchived = false,
-        System.Threading.CancellationToken cancellationToken = default);
-
     Task<IReadOnlyList<SheetItem>> ListReportsAsync(CancellationToken cancellationToken = default);
     Task<IReadOnlyList<SheetItem>> ListDashboardsAsync(CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<SheetItem>> ListRecentOpenedAsync(CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<SheetItem>> ListTrashAsync(CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<SheetItem>> ListApplicationDataCentersAsync(CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<SheetItem>> ListWorkspacesPickerAsync(CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Loads the detail panel data for one sheet.
-    /// </summary>
-    Task<SheetDetailInfo> GetSheetDetailAsync(long sheetId, CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Null when the row count cannot be determined.
-    /// </summary>
-    Task<int?> GetSheetTotalRowCountAsync(long sheetId, CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Page and page size select a slice of the sheet grid for display.
-    /// </summary>
-    Task<SheetGridData> GetSheetGridAsync(long sheetId, int page, int pageSize, CancellationToken cancellationToken = default);
-
-    Task<SheetContentsData> GetSheetContentsAsync(long sheetId, CancellationToken cancellationToken = default);
-
-    Task<IReadOnlyList<SheetRowItem>> ListSheetRowsAsync(long sheetId, int page, int pageSize, CancellationToken cancellationToken = default);
-
-    Task<long> CountSheetRowsAsync(long sheetId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Writes the sheet as an Excel file at the destination path, replacing any existing file.
     /// </summary>
     Task ExportSheetToExcelAsync(long sheetId, string destinationPath, CancellationToken cancellationToken = default);
-
-    Task ExportItemToExcelAsync(SheetItem item, string destinationPath, CancellationToken cancellationToken = default);
 
     Task DeleteSheetAsync(long sheetId, CancellationToken cancellationToken = default);
 

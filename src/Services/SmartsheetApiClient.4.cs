@@ -5,8 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
-using ClientData = BMA.Licensing.Client;
-using SheetExplorer.Licensing;
 using SheetExplorer.Models;
 
 namespace SheetExplorer.Services;

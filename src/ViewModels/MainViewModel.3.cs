@@ -11,8 +11,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Web.WebView2.Core;
-using BMA.Licensing.Client;
-using BMA.Licensing.Wpf;
 using Microsoft.Win32;
 using SheetExplorer.Models;
 using SheetExplorer.Services;
