@@ -784,7 +784,7 @@ public partial class MainWindow : Window
                     openTab,
                     [item],
                     progress.Token,
-                    maxPasses: 12);
+                    maxAttempts: 12);
             }
             else
             {
@@ -1069,7 +1069,7 @@ public partial class MainWindow : Window
                 browser,
                 probeSheets,
                 CancellationToken.None,
-                maxPasses: 12);
+                maxAttempts: 12);
             var merged = _viewModel.MergeDiscoveredForms(found);
             CrashLog.Write($"Open-tab form scrape for '{item.Name}' added {merged} row(s) from {found.Count} object(s)");
             if (merged > 0)

@@ -175,7 +175,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
             // A missing or non-boolean moreAvailable is treated as false, and a more flag without
             // a stream position also ends paging, so a malformed page never loops.
             var more = root.TryGetProperty("moreAvailable", out var ma) && (ma.ValueKind == JsonValueKind.True || ma.ValueKind == JsonValueKind.False) && ma.GetBoolean();
-            streamPosition = ReadString(root, "streamPosition");
+            streamPosition = ReadString(root, "nextStreamPosition");
 
             if (!more || string.IsNullOrWhiteSpace(streamPosition))
                 break;
@@ -184,7 +184,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         return list;
     }
 
-    private static bool TryMapEvent(JsonElement el, out ActivityEntry? entry)
+    internal static bool TryMapEvent(JsonElement el, out ActivityEntry? entry)
     {
         // Mapping never fails here; the out value is always a filled entry and the method always
         // returns true.
@@ -675,4 +675,89 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
             CrashLog.Write($"activity attachments: {ex.Message}");
         }
     }
+
+    /// <summary>A sheet row as the activity details name it: "Row 5 (Task A)".</summary>
+    private sealed record ActivityRowInfo(long RowId, int RowNumber, string? PrimaryText);
+
+    /// <summary>The event concerns the sheet itself, or names it as its sheet in the details.</summary>
+    private static bool MatchesSheetScope(JsonElement evt, long sheetId)
+    {
+        if (string.Equals(ReadString(evt, "objectType") ?? "SHEET", "SHEET", StringComparison.OrdinalIgnoreCase)
+            && ReadLong(evt, "objectId") == sheetId)
+            return true;
+
+        return evt.TryGetProperty("additionalDetails", out var ad) && ReadLong(ad, "sheetId") == sheetId;
+    }
+
+    /// <summary>
+    /// One "Pretty Key: value" line per plain value in the event's additional details; ids and
+    /// e-mail addresses are left out (the collaborator column shows who). With nothing to show, the
+    /// title is the one detail.
+    /// </summary>
+    private static List<string> FormatEventDetails(JsonElement evt, string normalizedAction, string title)
+    {
+        var details = new List<string>();
+        if (evt.TryGetProperty("additionalDetails", out var ad) && ad.ValueKind == JsonValueKind.Object)
+        {
+            foreach (var prop in ad.EnumerateObject())
+            {
+                if (prop.Name.EndsWith("id", StringComparison.OrdinalIgnoreCase))
+                    continue;
+                var value = prop.Value.ValueKind switch
+                {
+                    JsonValueKind.String => prop.Value.GetString(),
+                    JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => prop.Value.GetRawText(),
+                    _ => null
+                };
+                if (!string.IsNullOrWhiteSpace(value) && !value.Contains('@'))
+                    details.Add($"{PrettyKey(prop.Name)}: {value}");
+            }
+        }
+
+        if (details.Count == 0)
+            details.Add(string.IsNullOrWhiteSpace(title) ? normalizedAction : title);
+        return details;
+    }
+
+    private IReadOnlyDictionary<long, ActivityRowInfo> BuildRowLookup(long sheetId, string sheetJson)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(sheetJson);
+            return MapActivityRows(doc.RootElement);
+        }
+        catch (JsonException ex)
+        {
+            CrashLog.Write($"activity rows for {sheetId}: {ex.Message}");
+            return new Dictionary<long, ActivityRowInfo>();
+        }
+    }
+
+    private static ActivityRowInfo? ResolveDiscussionRow(JsonElement discussion, IReadOnlyDictionary<long, ActivityRowInfo> rowsById) =>
+        string.Equals(ReadString(discussion, "parentType"), "ROW", StringComparison.OrdinalIgnoreCase)
+        && rowsById.TryGetValue(ReadLong(discussion, "parentId"), out var row)
+            ? row
+            : null;
+
+    private static string DescribeSheetCreation(string? sourceType, int rowCount)
+    {
+        var rows = rowCount == 1 ? "1 row" : $"{rowCount} rows";
+        return string.IsNullOrWhiteSpace(sourceType)
+            ? $"Sheet created with {rows}"
+            : $"Sheet created from {sourceType.Trim().ToLowerInvariant()} with {rows}";
+    }
+
+    private static string FormatCommentDetail(string text, ActivityRowInfo? row)
+    {
+        if (row is null)
+            return text.Trim();
+        var where = string.IsNullOrWhiteSpace(row.PrimaryText) ? $"Row {row.RowNumber}" : $"Row {row.RowNumber} ({row.PrimaryText})";
+        return $"{where}: {text.Trim()}";
+    }
+
+    /// <summary>A file shows its name; a link or cloud file also its kind, e.g. "plan (Google Drive)".</summary>
+    private static string FormatAttachmentDetail(string name, string attachmentType) =>
+        string.Equals(attachmentType, "FILE", StringComparison.OrdinalIgnoreCase)
+            ? name
+            : $"{name} ({PrettyKey(attachmentType)})";
 }

@@ -183,6 +183,94 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         // has been added.
         return GroupSimilarActivity(raw);
     }
+
+    /// <summary>Each row by id, with its number and the text of its primary cell.</summary>
+    private static IReadOnlyDictionary<long, ActivityRowInfo> MapActivityRows(JsonElement sheetRoot)
+    {
+        var map = new Dictionary<long, ActivityRowInfo>();
+        long primaryColumn = 0;
+        if (sheetRoot.TryGetProperty("columns", out var columns) && columns.ValueKind == JsonValueKind.Array)
+            primaryColumn = columns.EnumerateArray()
+                .Where(c => c.TryGetProperty("primary", out var p) && p.ValueKind == JsonValueKind.True)
+                .Select(c => ReadLong(c, "id"))
+                .FirstOrDefault();
+
+        if (!sheetRoot.TryGetProperty("rows", out var rows) || rows.ValueKind != JsonValueKind.Array)
+            return map;
+
+        foreach (var row in rows.EnumerateArray())
+        {
+            string? primary = null;
+            if (primaryColumn != 0 && row.TryGetProperty("cells", out var cells) && cells.ValueKind == JsonValueKind.Array)
+            {
+                var cell = cells.EnumerateArray().FirstOrDefault(c => ReadLong(c, "columnId") == primaryColumn);
+                if (cell.ValueKind == JsonValueKind.Object)
+                    primary = ReadString(cell, "displayValue")
+                              ?? (cell.TryGetProperty("value", out var v) && v.ValueKind is not JsonValueKind.Null ? v.ToString() : null);
+            }
+
+            var id = ReadLong(row, "id");
+            if (id != 0)
+                map[id] = new ActivityRowInfo(id, (int)ReadLong(row, "rowNumber"), primary);
+        }
+
+        return map;
+    }
+
+    /// <summary>
+    /// Rows changed after they were created, within the range, as one "Cells Changed" entry per
+    /// row: the sheet read shows that a row changed and when, not which cells.
+    /// </summary>
+    private static void AddCellChangeActivityFromSheet(JsonElement sheetRoot, DateTimeOffset start, DateTimeOffset end, List<ActivityEntry> list)
+    {
+        if (!sheetRoot.TryGetProperty("rows", out var rows) || rows.ValueKind != JsonValueKind.Array)
+            return;
+
+        foreach (var row in rows.EnumerateArray())
+        {
+            if (TryReadDate(row, "modifiedAt") is not { } modified || modified < start || modified > end)
+                continue;
+            // A row whose only change is its creation is already listed as inserted.
+            if (TryReadDate(row, "createdAt") is { } created && (modified - created).Duration() <= TimeSpan.FromSeconds(5))
+                continue;
+
+            var who = "";
+            if (row.TryGetProperty("modifiedBy", out var mb) && mb.ValueKind == JsonValueKind.Object)
+                who = ReadString(mb, "email") ?? ReadString(mb, "name") ?? "";
+
+            list.Add(new ActivityEntry
+            {
+                Action = "Cell Changes",
+                RawTitle = "Cells Changed (1)",
+                Collaborator = who,
+                Timestamp = modified,
+                Details = new List<string> { $"Row {ReadLong(row, "rowNumber")} changed" },
+                IsExpanded = false,
+            });
+        }
+    }
+
+    /// <summary>
+    /// Entries of one action by one collaborator within the same minute become one entry: the
+    /// latest time, every detail, and the title counting them, e.g. "Rows Inserted (3)". Newest first.
+    /// </summary>
+    private static List<ActivityEntry> GroupSimilarActivity(List<ActivityEntry> raw) => raw
+        .GroupBy(e => (e.Action, Who: e.Collaborator.Trim().ToLowerInvariant(),
+            Title: (e.RawTitle ?? e.Action).Split('(', 2)[0].Trim(),
+            Minute: e.Timestamp.UtcDateTime.ToString("yyyyMMddHHmm")))
+        .Select(g => g.Count() == 1
+            ? g.First()
+            : new ActivityEntry
+            {
+                Action = g.Key.Action,
+                RawTitle = $"{g.Key.Title} ({g.Sum(e => Math.Max(1, e.Details.Count))})",
+                Collaborator = g.First().Collaborator,
+                Timestamp = g.Max(e => e.Timestamp),
+                Details = g.SelectMany(e => e.Details).ToList(),
+                IsExpanded = false,
+            })
+        .OrderByDescending(e => e.Timestamp)
+        .ToList();
 }
 
 /// <summary>Persist Smartsheet session cookies for silent restore on next launch (last 28 days only).</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -19,6 +20,214 @@ namespace SheetExplorer.Services;
 
 public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
 {
+    private readonly HttpClient _http;
+    private readonly IAuthService _auth;
+    private readonly SmartsheetSettings _settings;
+
+    public SmartsheetApiClient(HttpClient http, IAuthService auth, SmartsheetSettings settings)
+    {
+        _http = http;
+        _auth = auth;
+        _settings = settings;
+    }
+
+    /// <summary>
+    /// Sends one request to ApiBaseUrl + relativePath with a valid bearer token. The response is
+    /// returned whatever its status, for the caller to check or pass to EnsureSuccess.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendAsync(
+        HttpMethod method,
+        string relativePath,
+        CancellationToken cancellationToken,
+        HttpContent? content = null)
+    {
+        string token = await _auth.GetValidAccessTokenAsync(cancellationToken);
+        var request = new HttpRequestMessage(method, $"{_settings.ApiBaseUrl.TrimEnd('/')}/{relativePath}")
+        {
+            Content = content
+        };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        return await _http.SendAsync(request, cancellationToken);
+    }
+
+    /// <summary>
+    /// Returns on a success status; otherwise throws an HttpRequestException carrying the status
+    /// and the service's own message, which the windows show as it is.
+    /// </summary>
+    private static void EnsureSuccess(HttpResponseMessage response, string body)
+    {
+        if (response.IsSuccessStatusCode)
+        {
+            return;
+        }
+
+        string? message = null;
+        long errorCode = 0;
+        try
+        {
+            using StjDocument doc = StjDocument.Parse(body);
+            if (doc.RootElement.ValueKind == JsonValueKind.Object)
+            {
+                message = ReadString(doc.RootElement, "message");
+                errorCode = ReadLong(doc.RootElement, "errorCode");
+            }
+        }
+        catch (JsonException)
+        {
+            // Not JSON: the status alone describes the failure.
+        }
+
+        string detail = errorCode != 0 ? $"{(int)response.StatusCode}, error {errorCode}" : $"{(int)response.StatusCode}";
+        throw new HttpRequestException(
+            $"{(string.IsNullOrWhiteSpace(message) ? response.ReasonPhrase ?? "Request failed" : message.Trim())} ({detail})",
+            null,
+            response.StatusCode);
+    }
+
+    /// <summary>True when the service refused the call for lack of permission (HTTP 403).</summary>
+    public static bool IsForbiddenError(Exception ex)
+    {
+        for (Exception? e = ex; e is not null; e = e.InnerException)
+        {
+            if (e is HttpRequestException { StatusCode: HttpStatusCode.Forbidden })
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    /// <summary>The string value of a property; null when it is missing, null or not a string.</summary>
+    private static string? ReadString(StjElement el, string name) =>
+        el.ValueKind == JsonValueKind.Object
+        && el.TryGetProperty(name, out StjElement v)
+        && v.ValueKind == JsonValueKind.String
+            ? v.GetString()
+            : null;
+
+    /// <summary>A number, or a string holding one; 0 when missing or unreadable.</summary>
+    private static long ReadLong(StjElement el, string name)
+    {
+        if (el.ValueKind != JsonValueKind.Object || !el.TryGetProperty(name, out StjElement v))
+        {
+            return 0;
+        }
+
+        if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long n))
+        {
+            return n;
+        }
+
+        return v.ValueKind == JsonValueKind.String && long.TryParse(v.GetString(), out long s) ? s : 0;
+    }
+
+    /// <summary>
+    /// An ISO-8601 string, or epoch time as a number (above 1e10 it is taken as milliseconds);
+    /// null otherwise.
+    /// </summary>
+    private static DateTimeOffset? TryReadDate(StjElement el, string name)
+    {
+        if (el.ValueKind != JsonValueKind.Object || !el.TryGetProperty(name, out StjElement v))
+        {
+            return null;
+        }
+
+        if (v.ValueKind == JsonValueKind.String
+            && DateTimeOffset.TryParse(v.GetString(), System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset parsed))
+        {
+            return parsed;
+        }
+
+        if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long epoch) && epoch > 0)
+        {
+            return epoch > 10_000_000_000
+                ? DateTimeOffset.FromUnixTimeMilliseconds(epoch)
+                : DateTimeOffset.FromUnixTimeSeconds(epoch);
+        }
+
+        return null;
+    }
+
+    /// <summary>A response body for the log: on one line and capped like TrimLog.</summary>
+    private static string Trim(string body) =>
+        TrimLog(Regex.Replace(body ?? string.Empty, @"\s+", " ").Trim());
+
+    /// <summary>The list under "data", or the root when it is itself the list.</summary>
+    private static bool TryGetDataArray(StjElement root, out StjElement data)
+    {
+        if (root.ValueKind == JsonValueKind.Object
+            && root.TryGetProperty("data", out data)
+            && data.ValueKind == JsonValueKind.Array)
+        {
+            return true;
+        }
+
+        data = root;
+        return root.ValueKind == JsonValueKind.Array;
+    }
+
+    /// <summary>
+    /// The item's collection path: reports, sights (dashboards) or sheets; a form stands for its
+    /// sheet.
+    /// </summary>
+    private static string GetItemPath(SheetItem item) => item.ItemType switch
+    {
+        "Report" => $"reports/{item.Id}",
+        "Dashboard" => $"sights/{item.Id}",
+        "Form" => $"sheets/{item.LinkedSheetId ?? item.Id}",
+        _ => $"sheets/{item.Id}"
+    };
+
+    /// <summary>The item itself, or its workspace when asked for and the item has one.</summary>
+    private static string GetShareTargetPath(SheetItem item, bool useWorkspace) =>
+        useWorkspace && item.WorkspaceId is > 0 ? $"workspaces/{item.WorkspaceId}" : GetItemPath(item);
+
+    /// <summary>The new item from a create, import or copy answer ("result", else the root).</summary>
+    private static SheetItem ParseCreatedItem(string body, string itemType)
+    {
+        using StjDocument doc = StjDocument.Parse(body);
+        StjElement root = doc.RootElement;
+        StjElement target = root.TryGetProperty("result", out StjElement result) && result.ValueKind == JsonValueKind.Object ? result : root;
+        long id = ReadLong(target, "id");
+        if (id == 0)
+        {
+            throw new InvalidOperationException($"Smartsheet did not return an id for the new {itemType.ToLowerInvariant()}.");
+        }
+
+        return new SheetItem
+        {
+            Id = id,
+            Name = ReadString(target, "name") ?? string.Empty,
+            ItemType = itemType,
+            AccessLevel = ReadString(target, "accessLevel") ?? "OWNER",
+            Permalink = ReadString(target, "permalink"),
+            CreatedAt = TryReadDate(target, "createdAt"),
+            ModifiedAt = TryReadDate(target, "modifiedAt")
+        };
+    }
+
+    private static string SanitizeFileName(string name)
+    {
+        // Each character the OS forbids in file names becomes '_'. A name that ends up blank falls
+        // back to "sheet".
+        foreach (var c in Path.GetInvalidFileNameChars())
+            name = name.Replace(c, '_');
+        return string.IsNullOrWhiteSpace(name) ? "sheet" : name.Trim();
+    }
+
+    /// <summary>The app's view name for a view token of the service (GRID, CARD, GANTT...); null when unknown.</summary>
+    private static string? MapApiViewValue(string? apiValue) => apiValue?.Trim().ToUpperInvariant() switch
+    {
+        "GRID" or "TABLE" => "Table",
+        "CARD" or "BOARD" => "Board",
+        "GANTT" => "Gantt",
+        "TIMELINE" => "Timeline",
+        _ => null
+    };
+
     /// <summary>
     /// Depth-first search for the first non-Table view value under any property whose name mentions
     /// a view-like word. A matching key with a Table value does not stop the search; its siblings
@@ -648,5 +857,555 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         using HttpResponseMessage response = await SendAsync(HttpMethod.Post, target + "/shares?sendEmail=true", cancellationToken, content);
         string responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
         EnsureSuccess(response, responseBody);
+    }
+
+    public async Task<SmartsheetUser> GetCurrentUserAsync(CancellationToken cancellationToken = default)
+    {
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Get, "users/me", cancellationToken);
+        string body = await response.Content.ReadAsStringAsync(cancellationToken);
+        EnsureSuccess(response, body);
+        return JsonSerializer.Deserialize<SmartsheetUser>(body)
+            ?? throw new InvalidOperationException("Smartsheet returned no profile.");
+    }
+
+    public Task<IReadOnlyList<SheetItem>> ListReportsAsync(CancellationToken cancellationToken = default) =>
+        ListCollectionAsync("reports", ItemTypes.Report, cancellationToken);
+
+    public Task<IReadOnlyList<SheetItem>> ListDashboardsAsync(CancellationToken cancellationToken = default) =>
+        ListCollectionAsync("sights", ItemTypes.Dashboard, cancellationToken);
+
+    /// <summary>
+    /// Sheets, reports and dashboards with their owners; items found in a workspace get its id
+    /// and their "Workspace / Folder" location, the rest "Sheets (Personal)".
+    /// </summary>
+    public async Task<IReadOnlyList<SheetItem>> ListAllItemsAsync(IProgress<string>? progress = null, CancellationToken cancellationToken = default)
+    {
+        progress?.Report("Loading sheets…");
+        var items = new List<SheetItem>(await ListCollectionAsync("sheets", ItemTypes.Sheet, cancellationToken));
+        progress?.Report("Loading reports…");
+        items.AddRange(await ListReportsAsync(cancellationToken));
+        progress?.Report("Loading dashboards…");
+        items.AddRange(await ListDashboardsAsync(cancellationToken));
+
+        progress?.Report("Loading workspaces…");
+        var places = new Dictionary<(string, long), (long WorkspaceId, string Location)>();
+        foreach (WorkspaceInfo workspace in await ListWorkspacesAsync(cancellationToken))
+        {
+            using HttpResponseMessage response = await SendAsync(HttpMethod.Get, $"workspaces/{workspace.Id}?loadAll=true", cancellationToken);
+            string body = await response.Content.ReadAsStringAsync(cancellationToken);
+            if (!response.IsSuccessStatusCode)
+            {
+                CrashLog.Write($"Workspace {workspace.Id} contents: {Trim(body)}");
+                continue;
+            }
+
+            using StjDocument doc = StjDocument.Parse(body);
+            CollectPlaces(doc.RootElement, workspace.Id, workspace.Name, places);
+        }
+
+        foreach (SheetItem item in items)
+        {
+            if (places.TryGetValue((item.ItemType, item.Id), out var place))
+            {
+                item.WorkspaceId = place.WorkspaceId;
+                item.Location = place.Location;
+            }
+            else
+            {
+                item.Location = LocationNames.SheetsPersonal;
+            }
+        }
+
+        return items;
+    }
+
+    /// <summary>Walks a workspace tree, recording where each sheet, report and dashboard sits.</summary>
+    private static void CollectPlaces(
+        StjElement container,
+        long workspaceId,
+        string location,
+        Dictionary<(string, long), (long, string)> places)
+    {
+        foreach ((string key, string type) in new[] { ("sheets", ItemTypes.Sheet), ("reports", ItemTypes.Report), ("sights", ItemTypes.Dashboard) })
+        {
+            if (container.TryGetProperty(key, out StjElement list) && list.ValueKind == JsonValueKind.Array)
+            {
+                foreach (StjElement item in list.EnumerateArray())
+                {
+                    places[(type, ReadLong(item, "id"))] = (workspaceId, location);
+                }
+            }
+        }
+
+        if (container.TryGetProperty("folders", out StjElement folders) && folders.ValueKind == JsonValueKind.Array)
+        {
+            foreach (StjElement folder in folders.EnumerateArray())
+            {
+                CollectPlaces(folder, workspaceId, $"{location} / {ReadString(folder, "name")}", places);
+            }
+        }
+    }
+
+    private async Task<IReadOnlyList<SheetItem>> ListCollectionAsync(string collection, string itemType, CancellationToken cancellationToken)
+    {
+        var list = new List<SheetItem>();
+        for (int page = 1; ; page++)
+        {
+            using HttpResponseMessage response = await SendAsync(HttpMethod.Get,
+                $"{collection}?include=ownerInfo&pageSize=500&page={page}", cancellationToken);
+            string body = await response.Content.ReadAsStringAsync(cancellationToken);
+            EnsureSuccess(response, body);
+            PaginatedSheetsResponse result = JsonSerializer.Deserialize<PaginatedSheetsResponse>(body) ?? new();
+            foreach (SheetItem item in result.Data)
+            {
+                item.ItemType = itemType;
+                list.Add(item);
+            }
+
+            if (page >= result.TotalPages || result.Data.Count == 0)
+            {
+                return list;
+            }
+        }
+    }
+
+    public async Task<HashSet<(string, long)>> GetFavoriteKeysAsync(CancellationToken cancellationToken = default)
+    {
+        var keys = new HashSet<(string, long)>();
+        for (int page = 1; ; page++)
+        {
+            using HttpResponseMessage response = await SendAsync(HttpMethod.Get, $"favorites?pageSize=500&page={page}", cancellationToken);
+            string body = await response.Content.ReadAsStringAsync(cancellationToken);
+            EnsureSuccess(response, body);
+            PaginatedFavoritesResponse result = JsonSerializer.Deserialize<PaginatedFavoritesResponse>(body) ?? new();
+            foreach (FavoriteItem favorite in result.Data)
+            {
+                keys.Add((favorite.Type.ToLowerInvariant(), favorite.ObjectId));
+            }
+
+            if (page >= result.TotalPages || result.Data.Count == 0)
+            {
+                return keys;
+            }
+        }
+    }
+
+    public async Task AddFavoriteAsync(string favoriteType, long objectId, CancellationToken cancellationToken = default)
+    {
+        string json = JsonSerializer.Serialize(new[] { new { type = favoriteType, objectId } });
+        using StringContent content = new(json, Encoding.UTF8, "application/json");
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Post, "favorites", cancellationToken, content);
+        EnsureSuccess(response, await response.Content.ReadAsStringAsync(cancellationToken));
+    }
+
+    public async Task RemoveFavoriteAsync(string favoriteType, long objectId, CancellationToken cancellationToken = default)
+    {
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Delete, $"favorites/{favoriteType}/{objectId}", cancellationToken);
+        EnsureSuccess(response, await response.Content.ReadAsStringAsync(cancellationToken));
+    }
+
+    /// <summary>The service has no per-item check, so the favorites list is read.</summary>
+    public async Task<bool> IsFavoriteAsync(string favoriteType, long objectId, CancellationToken cancellationToken = default) =>
+        (await GetFavoriteKeysAsync(cancellationToken)).Contains((favoriteType.ToLowerInvariant(), objectId));
+
+    /// <summary>
+    /// "Workspace / Folder / Subfolder" for an item in a workspace (whose id it also records), or
+    /// "Sheets (Personal)". Never throws but for cancellation: on a failure the current location
+    /// is kept.
+    /// </summary>
+    public async Task<string> GetItemPathAsync(SheetItem item, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            using HttpResponseMessage response = await SendAsync(HttpMethod.Get, GetItemPath(item) + "/path", cancellationToken);
+            string body = await response.Content.ReadAsStringAsync(cancellationToken);
+            if (response.StatusCode == HttpStatusCode.NotFound)
+            {
+                return LocationNames.SheetsPersonal;
+            }
+
+            EnsureSuccess(response, body);
+            using StjDocument doc = StjDocument.Parse(body);
+            StjElement level = doc.RootElement;
+            var names = new List<string>();
+            while (ReadString(level, "name") is { } name)
+            {
+                names.Add(name);
+                if (!level.TryGetProperty("folders", out StjElement folders)
+                    || folders.ValueKind != JsonValueKind.Array
+                    || folders.GetArrayLength() == 0)
+                {
+                    break;
+                }
+
+                level = folders[0];
+            }
+
+            if (ReadLong(doc.RootElement, "id") is var workspaceId and > 0)
+            {
+                item.WorkspaceId = workspaceId;
+            }
+
+            return names.Count == 0 ? LocationNames.SheetsPersonal : string.Join(" / ", names);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            CrashLog.Write($"Path for {item.Id}: {ex.Message}");
+            return item.Location ?? LocationNames.SheetsPersonal;
+        }
+    }
+
+    /// <summary>Fills the default view from the publish settings' view hints; failures are only logged.</summary>
+    public async Task EnrichItemDetailsAsync(SheetItem item, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            using HttpResponseMessage response = await SendAsync(HttpMethod.Get, GetItemPath(item) + "/publish", cancellationToken);
+            string body = await response.Content.ReadAsStringAsync(cancellationToken);
+            if (!response.IsSuccessStatusCode)
+            {
+                return;
+            }
+
+            using StjDocument doc = StjDocument.Parse(body);
+            if (FindViewHintInJson(doc.RootElement) is { } view)
+            {
+                item.DefaultView = view;
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            CrashLog.Write($"Details for {item.Id}: {ex.Message}");
+        }
+    }
+
+    /// <summary>Each flag is whether its list has any entry; a failing list counts as empty.</summary>
+    public async Task<SheetIndicators> GetSheetIndicatorsAsync(long sheetId, CancellationToken cancellationToken = default)
+    {
+        Task<bool>[] checks =
+        [
+            HasAnyAsync($"sheets/{sheetId}/attachments?pageSize=1", cancellationToken),
+            HasAnyAsync($"sheets/{sheetId}/discussions?pageSize=1", cancellationToken),
+            HasAnyAsync($"sheets/{sheetId}/crosssheetreferences?pageSize=1", cancellationToken),
+            HasAnyAsync($"sheets/{sheetId}/automationrules?pageSize=1", cancellationToken)
+        ];
+        bool[] flags = await Task.WhenAll(checks);
+        return new SheetIndicators(flags[0], flags[1], flags[2], flags[3]);
+    }
+
+    private async Task<bool> HasAnyAsync(string path, CancellationToken cancellationToken)
+    {
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Get, path, cancellationToken);
+        string body = await response.Content.ReadAsStringAsync(cancellationToken);
+        if (!response.IsSuccessStatusCode)
+        {
+            return false;
+        }
+
+        using StjDocument doc = StjDocument.Parse(body);
+        return ReadLong(doc.RootElement, "totalCount") > 0
+               || (TryGetDataArray(doc.RootElement, out StjElement data) && data.GetArrayLength() > 0);
+    }
+
+    /// <summary>The sheet's forms; empty when the service does not list them.</summary>
+    public async Task<IReadOnlyList<SheetFormInfo>> ListSheetFormsAsync(long sheetId, CancellationToken cancellationToken = default)
+    {
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}/forms", cancellationToken);
+        string body = await response.Content.ReadAsStringAsync(cancellationToken);
+        if (!response.IsSuccessStatusCode)
+        {
+            return Array.Empty<SheetFormInfo>();
+        }
+
+        List<SheetFormInfo> forms = SheetFormJson.Parse(body);
+        foreach (SheetFormInfo form in forms)
+        {
+            form.LinkedSheetId ??= sheetId;
+        }
+
+        return forms;
+    }
+
+    /// <summary>
+    /// Forms of the given sheets, from each sheet's forms list and from a search on its name.
+    /// The workspaces add nothing the sheets do not already lead to.
+    /// </summary>
+    public async Task<IReadOnlyList<SheetFormInfo>> ListLinkedFormsAsync(
+        IReadOnlyList<WorkspaceInfo> workspaces,
+        IReadOnlyList<SheetItem> sheets,
+        CancellationToken cancellationToken = default)
+    {
+        using var gate = new SemaphoreSlim(4);
+        var found = await Task.WhenAll(sheets.Select(async sheet =>
+        {
+            await gate.WaitAsync(cancellationToken);
+            try
+            {
+                var forms = new List<SheetFormInfo>(await ListSheetFormsAsync(sheet.Id, cancellationToken));
+                using HttpResponseMessage response = await SendAsync(HttpMethod.Get,
+                    "search?query=" + Uri.EscapeDataString(sheet.Name), cancellationToken);
+                string body = await response.Content.ReadAsStringAsync(cancellationToken);
+                if (response.IsSuccessStatusCode)
+                {
+                    forms.AddRange(SheetFormJson.ParseSearch(body, sheets));
+                }
+
+                return forms;
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }));
+
+        return found
+            .SelectMany(forms => forms)
+            .GroupBy(form => form.Id)
+            .Select(group => group.First())
+            .ToList();
+    }
+
+    public async Task DeleteShareAsync(SheetItem item, bool useWorkspace, string shareId, CancellationToken cancellationToken = default)
+    {
+        string path = GetShareTargetPath(item, useWorkspace);
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Delete, $"{path}/shares/{Uri.EscapeDataString(shareId)}", cancellationToken);
+        EnsureSuccess(response, await response.Content.ReadAsStringAsync(cancellationToken));
+    }
+
+    /// <summary>Anyone with the link can open it when a full or editable view is published to ALL, or the lite view at all.</summary>
+    public async Task<PublishStatus> GetPublishStatusAsync(SheetItem item, CancellationToken cancellationToken = default)
+    {
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Get, GetItemPath(item) + "/publish", cancellationToken);
+        string body = await response.Content.ReadAsStringAsync(cancellationToken);
+        EnsureSuccess(response, body);
+        using StjDocument doc = StjDocument.Parse(body);
+        StjElement root = doc.RootElement;
+        bool? Flag(string name) =>
+            root.TryGetProperty(name, out StjElement v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : null;
+        bool ToAll(string name) => string.Equals(ReadString(root, name) ?? "ALL", "ALL", StringComparison.OrdinalIgnoreCase);
+
+        bool? full = Flag("readOnlyFullEnabled");
+        bool? write = Flag("readWriteEnabled");
+        bool? lite = Flag("readOnlyLiteEnabled");
+        if (full is null && write is null && lite is null)
+        {
+            return new PublishStatus();
+        }
+
+        return new PublishStatus
+        {
+            AnyoneWithLink = (full == true && ToAll("readOnlyFullAccessibleBy"))
+                             || (write == true && ToAll("readWriteAccessibleBy"))
+                             || lite == true
+        };
+    }
+
+    /// <summary>On: the read-only full view for anyone with the link. Off: every published view.</summary>
+    public async Task SetPublishEnabledAsync(SheetItem item, bool anyoneWithLink, CancellationToken cancellationToken = default)
+    {
+        object body = anyoneWithLink
+            ? new { readOnlyFullEnabled = true, readOnlyFullAccessibleBy = "ALL" }
+            : new { readOnlyFullEnabled = false, readOnlyLiteEnabled = false, readWriteEnabled = false };
+        using StringContent content = new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Put, GetItemPath(item) + "/publish", cancellationToken, content);
+        EnsureSuccess(response, await response.Content.ReadAsStringAsync(cancellationToken));
+    }
+
+    /// <summary>
+    /// A blank sheet with a primary column, plus the columns its view needs: a Status pick list for
+    /// a Board, Start and End dates for a Gantt or Timeline.
+    /// </summary>
+    public async Task<SheetItem> CreateSheetAsync(long workspaceId, string name, string? preferredView = null, CancellationToken cancellationToken = default)
+    {
+        string view = MapApiViewValue(preferredView) ?? "Table";
+        var columns = new List<object> { new { title = "Primary Column", type = "TEXT_NUMBER", primary = true } };
+        if (view == "Board")
+        {
+            columns.Add(new { title = "Status", type = "PICKLIST", options = new[] { "Not Started", "In Progress", "Done" } });
+        }
+        else if (view is "Gantt" or "Timeline")
+        {
+            columns.Add(new { title = "Start Date", type = "DATE" });
+            columns.Add(new { title = "End Date", type = "DATE" });
+        }
+
+        string json = JsonSerializer.Serialize(new { name, columns });
+        using StringContent content = new(json, Encoding.UTF8, "application/json");
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Post, $"workspaces/{workspaceId}/sheets", cancellationToken, content);
+        string body = await response.Content.ReadAsStringAsync(cancellationToken);
+        EnsureSuccess(response, body);
+        SheetItem sheet = ParseCreatedItem(body, ItemTypes.Sheet);
+        sheet.DefaultView = view;
+        return sheet;
+    }
+
+    public async Task<SheetItem> CreateDashboardAsync(long workspaceId, string name, CancellationToken cancellationToken = default)
+    {
+        using StringContent content = new(JsonSerializer.Serialize(new { name }), Encoding.UTF8, "application/json");
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Post, $"workspaces/{workspaceId}/sights", cancellationToken, content);
+        string body = await response.Content.ReadAsStringAsync(cancellationToken);
+        EnsureSuccess(response, body);
+        return ParseCreatedItem(body, ItemTypes.Dashboard);
+    }
+
+    /// <summary>
+    /// Without a destination the copy goes beside the source, in its workspace; an item whose
+    /// workspace cannot be found (a personal one) cannot be placed that way.
+    /// </summary>
+    public async Task<SheetItem> CopyItemAsync(SheetItem item, long? destinationWorkspaceId = null, string? newName = null, CancellationToken cancellationToken = default)
+    {
+        long? destination = destinationWorkspaceId ?? (item.WorkspaceId is > 0 ? item.WorkspaceId : null);
+        if (destination is null)
+        {
+            await GetItemPathAsync(item, cancellationToken);
+            destination = item.WorkspaceId is > 0 ? item.WorkspaceId : null;
+        }
+
+        if (destination is null)
+        {
+            throw new InvalidOperationException($"Could not determine where to place the copy of “{item.Name}”: it is not in a workspace.");
+        }
+
+        string include = item.IsSheet ? "?include=data,attachments,discussions" : string.Empty;
+        string json = JsonSerializer.Serialize(new
+        {
+            destinationType = "workspace",
+            destinationId = destination.Value,
+            newName = string.IsNullOrWhiteSpace(newName) ? item.Name : newName
+        });
+        using StringContent content = new(json, Encoding.UTF8, "application/json");
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Post, GetItemPath(item) + "/copy" + include, cancellationToken, content);
+        string body = await response.Content.ReadAsStringAsync(cancellationToken);
+        EnsureSuccess(response, body);
+        return ParseCreatedItem(body, item.IsForm ? ItemTypes.Sheet : item.ItemType);
+    }
+
+    /// <summary>A null workspace moves the item to the user's personal Sheets; the name is only shown by the caller.</summary>
+    public async Task MoveItemAsync(SheetItem item, long? destinationWorkspaceId, string? destinationName = null, CancellationToken cancellationToken = default)
+    {
+        string json = destinationWorkspaceId is { } workspaceId
+            ? JsonSerializer.Serialize(new { destinationType = "workspace", destinationId = workspaceId })
+            : JsonSerializer.Serialize(new { destinationType = "home" });
+        using StringContent content = new(json, Encoding.UTF8, "application/json");
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Post, GetItemPath(item) + "/move", cancellationToken, content);
+        EnsureSuccess(response, await response.Content.ReadAsStringAsync(cancellationToken));
+    }
+
+    /// <summary>
+    /// One folder per sheet, as the importer reads it back: the workbook, attachments/Row_n_name
+    /// and attachments/Sheet_name, and comments.json. zipEachSheet puts each folder in a zip of
+    /// its own inside the overall zip. A form is backed up as its sheet, once.
+    /// </summary>
+    public async Task BackupSheetsAsync(IReadOnlyList<SheetItem> sheets, string overallZipPath, bool zipEachSheet, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
+    {
+        string staging = Path.Combine(Path.GetTempPath(), "SheetExplorerBackup_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(staging);
+        try
+        {
+            var done = new HashSet<long>();
+            var distinct = sheets.Where(s => done.Add(s.IsForm ? s.LinkedSheetId ?? s.Id : s.Id)).ToList();
+            for (int i = 0; i < distinct.Count; i++)
+            {
+                SheetItem sheet = distinct[i];
+                long sheetId = sheet.IsForm ? sheet.LinkedSheetId ?? sheet.Id : sheet.Id;
+                string name = SanitizeFileName(sheet.Name);
+                string folder = UniquePath(Path.Combine(staging, name));
+                name = Path.GetFileName(folder);
+                progress?.Report($"Backing up “{sheet.Name}” ({i + 1} of {distinct.Count})…");
+
+                Directory.CreateDirectory(folder);
+                await ExportSheetToExcelAsync(sheetId, Path.Combine(folder, name + ".xlsx"), cancellationToken);
+                await BackupAttachmentsAsync(sheetId, Path.Combine(folder, "attachments"), cancellationToken);
+                List<SheetDiscussionExport> discussions = await GetSheetDiscussionsAsync(sheetId, cancellationToken);
+                if (discussions.Count > 0)
+                {
+                    await File.WriteAllTextAsync(Path.Combine(folder, "comments.json"), JsonSerializer.Serialize(discussions), cancellationToken);
+                }
+
+                if (zipEachSheet)
+                {
+                    ZipFile.CreateFromDirectory(folder, folder + ".zip");
+                    Directory.Delete(folder, recursive: true);
+                }
+            }
+
+            progress?.Report("Writing the backup…");
+            File.Delete(overallZipPath);
+            ZipFile.CreateFromDirectory(staging, overallZipPath);
+        }
+        finally
+        {
+            try
+            {
+                Directory.Delete(staging, recursive: true);
+            }
+            catch (Exception ex)
+            {
+                CrashLog.Write($"Backup clean-up: {ex.Message}");
+            }
+        }
+    }
+
+    /// <summary>Downloads each file attachment, named after its row number, or Sheet_ for the rest.</summary>
+    private async Task BackupAttachmentsAsync(long sheetId, string folder, CancellationToken cancellationToken)
+    {
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}?include=attachments", cancellationToken);
+        string body = await response.Content.ReadAsStringAsync(cancellationToken);
+        EnsureSuccess(response, body);
+        using StjDocument doc = StjDocument.Parse(body);
+        var rowNumbers = new Dictionary<long, long>();
+        if (doc.RootElement.TryGetProperty("rows", out StjElement rows) && rows.ValueKind == JsonValueKind.Array)
+        {
+            foreach (StjElement row in rows.EnumerateArray())
+            {
+                rowNumbers[ReadLong(row, "id")] = ReadLong(row, "rowNumber");
+            }
+        }
+
+        if (!doc.RootElement.TryGetProperty("attachments", out StjElement attachments) || attachments.ValueKind != JsonValueKind.Array)
+        {
+            return;
+        }
+
+        foreach (StjElement attachment in attachments.EnumerateArray())
+        {
+            if (!string.Equals(ReadString(attachment, "attachmentType") ?? "FILE", "FILE", StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            string prefix = string.Equals(ReadString(attachment, "parentType"), "ROW", StringComparison.OrdinalIgnoreCase)
+                            && rowNumbers.TryGetValue(ReadLong(attachment, "parentId"), out long rowNumber)
+                ? $"Row_{rowNumber}_"
+                : "Sheet_";
+            using HttpResponseMessage detail = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}/attachments/{ReadLong(attachment, "id")}", cancellationToken);
+            string detailBody = await detail.Content.ReadAsStringAsync(cancellationToken);
+            EnsureSuccess(detail, detailBody);
+            using StjDocument detailDoc = StjDocument.Parse(detailBody);
+            if (ReadString(detailDoc.RootElement, "url") is not { } url)
+            {
+                CrashLog.Write($"Backup: no download link for attachment {ReadLong(attachment, "id")}");
+                continue;
+            }
+
+            // The download link is pre-signed, so it is fetched without the bearer token.
+            byte[] bytes = await _http.GetByteArrayAsync(url, cancellationToken);
+            Directory.CreateDirectory(folder);
+            string fileName = prefix + SanitizeFileName(ReadString(attachment, "name") ?? "file");
+            await File.WriteAllBytesAsync(UniquePath(Path.Combine(folder, fileName)), bytes, cancellationToken);
+        }
+    }
+
+    /// <summary>The path itself when free, else with " (2)", " (3)"… before the extension.</summary>
+    private static string UniquePath(string path)
+    {
+        string candidate = path;
+        for (int n = 2; File.Exists(candidate) || Directory.Exists(candidate); n++)
+        {
+            candidate = Path.Combine(Path.GetDirectoryName(path) ?? string.Empty,
+                $"{Path.GetFileNameWithoutExtension(path)} ({n}){Path.GetExtension(path)}");
+        }
+
+        return candidate;
     }
 }

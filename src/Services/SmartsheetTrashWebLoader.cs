@@ -17,7 +17,7 @@ namespace SheetExplorer.Services;
 
 public static class SmartsheetTrashWebLoader
 {
-    private const string DeletedAjaxUrl =
+    internal const string DeletedAjaxUrl =
         "https://app.smartsheet.com/b/home?formName=ajax&formAction=fa_loadDeletedContainers&ss_v=534.0.0";
 
     public static async Task<IReadOnlyList<SheetItem>> LoadAsync(

@@ -657,7 +657,7 @@ public static class SmartsheetWebSession
         }
     }
 
-    private static async Task NavigateAndWaitAsync(CoreWebView2 core, string url, TimeSpan timeout)
+    internal static async Task NavigateAndWaitAsync(CoreWebView2 core, string url, TimeSpan timeout)
     {
         // Continuations run asynchronously so the NavigationCompleted callback does not run the
         // awaiting code inline.
@@ -677,5 +677,59 @@ public static class SmartsheetWebSession
         {
             core.NavigationCompleted -= OnCompleted;
         }
+    }
+
+    /// <summary>
+    /// Runs one request in the warm keeper browser, with the website's cookies, and returns the
+    /// body. Null when no signed-in session is warm: nothing here creates a browser.
+    /// </summary>
+    public static async Task<string?> TryFetchInSessionAsync(string url, string? formBody, CancellationToken cancellationToken)
+    {
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher is null)
+            return null;
+
+        return await await dispatcher.InvokeAsync(async () =>
+            _sessionReady && _keeperBrowser?.CoreWebView2 is { } core
+                ? await FetchInPageAsync(core, url, formBody, cancellationToken)
+                : null);
+    }
+
+    /// <summary>
+    /// A fetch made by the page itself, so its cookies go with it; a POST of formBody when one is
+    /// given. The answer comes back through a window global that is polled, about 30 seconds at
+    /// most. Null when the request failed or did not answer with a success status.
+    /// </summary>
+    public static async Task<string?> FetchInPageAsync(CoreWebView2 core, string url, string? formBody, CancellationToken cancellationToken)
+    {
+        var slot = "__seFetch" + Guid.NewGuid().ToString("N");
+        var init = formBody is null
+            ? "{ credentials: 'include', headers: h }"
+            : "{ method: 'POST', credentials: 'include', headers: { ...h, 'Content-Type': 'application/x-www-form-urlencoded; charset=UTF-8' }, body: "
+              + JsonSerializer.Serialize(formBody) + " }";
+        await core.ExecuteScriptAsync(
+            "(async () => { const h = { 'Accept': 'application/json, */*', 'X-Requested-With': 'XMLHttpRequest' }; "
+            + $"try {{ const r = await fetch({JsonSerializer.Serialize(url)}, {init}); window.{slot} = {{ status: r.status, text: await r.text() }}; }} "
+            + $"catch (e) {{ window.{slot} = {{ status: 0, error: String(e) }}; }} }})();");
+
+        for (var i = 0; i < 120; i++)
+        {
+            var raw = await core.ExecuteScriptAsync($"window.{slot} === undefined ? null : JSON.stringify(window.{slot})");
+            if (raw != "null")
+            {
+                await core.ExecuteScriptAsync($"delete window.{slot};");
+                using var outer = JsonDocument.Parse(raw);
+                using var answer = JsonDocument.Parse(outer.RootElement.GetString() ?? "{}");
+                var status = answer.RootElement.TryGetProperty("status", out var st) ? st.GetInt32() : 0;
+                var text = answer.RootElement.TryGetProperty("text", out var t) ? t.GetString() : null;
+                CrashLog.Write($"Web fetch {status} {url} len={text?.Length ?? 0}");
+                return status is >= 200 and < 300 ? text : null;
+            }
+
+            await Task.Delay(250, cancellationToken);
+        }
+
+        CrashLog.Write("Web fetch timed out: " + url);
+        return null;
     }
 }

@@ -40,6 +40,33 @@ namespace SheetExplorer.Services
             public double Y { get; set; }
         }
 
+        /// <summary>
+        /// Reads visual-layout.json, if any, before the map is first built. Pads and scroll
+        /// offsets missing from an older file keep their defaults; a missing or unreadable file
+        /// leaves the default layout.
+        /// </summary>
+        public static void Load()
+        {
+            try
+            {
+                if (!File.Exists(FilePath)) return;
+                var dto = JsonSerializer.Deserialize<LayoutDto>(File.ReadAllText(FilePath), JsonOptions);
+                if (dto is null) return;
+                Positions = new Dictionary<string, PointDto>(dto.Positions ?? new(), StringComparer.OrdinalIgnoreCase);
+                Zoom = Math.Clamp(dto.Zoom, 0.15, 2.4);
+                PadX = dto.PadX ?? PadX;
+                PadY = dto.PadY ?? PadY;
+                ScrollX = dto.ScrollX ?? 0;
+                ScrollY = dto.ScrollY ?? 0;
+                HasCamera = dto.HasCamera;
+                HasCustomLayout = Positions.Count > 0 || HasCamera || Math.Abs(Zoom - 1.0) > 0.01;
+            }
+            catch
+            {
+                // A damaged file only costs the saved layout.
+            }
+        }
+
         public static void SavePosition(string key, double x, double y)
         {
             // Blank keys are ignored and nothing is written to disk for them.

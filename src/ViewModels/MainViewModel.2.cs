@@ -503,9 +503,9 @@ public partial class MainViewModel : ObservableObject
         _autoRefreshRunning = true;
         try
         {
-            await LoadDataAsync(reset: false, silent: true);
+            await LoadDataAsync(quiet: true);
             if (IsTrashView)
-                await RefreshTrashAsync(force: false, silent: true);
+                await RefreshTrashAsync(showOverlay: false);
             else
             {
                 // Outside the deleted view the trash cache is marked stale and prefetched again,
@@ -608,7 +608,7 @@ public partial class MainViewModel : ObservableObject
             // otherwise only the filters run again, since the items were already removed from
             // _allSheets.
             if (IsTrashView)
-                await RefreshTrashAsync(force: true, silent: true);
+                await RefreshTrashAsync(showOverlay: false);
             else
                 ApplyFilters();
 

@@ -171,17 +171,17 @@ public partial class MainViewModel : ObservableObject
     public event Func<CancellationToken, Task<IReadOnlyList<SheetItem>>>? LoadTrashFromWebRequested;
     public event Func<SheetItem, CancellationToken, Task<bool>>? UndeleteFromWebRequested;
 
-    public Task InitializeAsync() => LoadDataAsync(initialLoad: true);
+    public Task InitializeAsync() => LoadDataAsync(quiet: false);
 
     [RelayCommand]
     private async Task RefreshAsync()
     {
         // Trash is refreshed separately below so it is loaded once, with the overlay only when the
         // trash view is open.
-        await LoadDataAsync(initialLoad: false, refreshTrash: false);
+        await LoadDataAsync(prefetchTrash: false, quiet: false);
         if (IsTrashView)
         {
-            await RefreshTrashAsync(showLoadingOverlay: true, forceRefresh: true);
+            await RefreshTrashAsync(showOverlay: true);
         }
         else
         {
