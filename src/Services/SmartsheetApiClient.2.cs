@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using SheetExplorer.Models;
 
 namespace SheetExplorer.Services;
@@ -709,8 +710,9 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
                     JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => prop.Value.GetRawText(),
                     _ => null
                 };
+                // camelCase keys are split first, so "rowNumber" reads "Row Number".
                 if (!string.IsNullOrWhiteSpace(value) && !value.Contains('@'))
-                    details.Add($"{PrettyKey(prop.Name)}: {value}");
+                    details.Add($"{PrettyKey(Regex.Replace(prop.Name, "(?<=[a-z0-9])(?=[A-Z])", "_"))}: {value}");
             }
         }
 
