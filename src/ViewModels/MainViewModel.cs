@@ -44,9 +44,11 @@ public partial class MainViewModel : ObservableObject
     public const string SheetsFolderUrl = "https://app.smartsheet.com/folders/personal";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(AccountMapLabel))]
     private string _userDisplayName = "Loading…";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(AccountMapLabel))]
     private string _userEmail = string.Empty;
 
     [ObservableProperty]
@@ -149,6 +151,39 @@ public partial class MainViewModel : ObservableObject
                 return UserDisplayName + " (Account)";
             return "Account";
         }
+    }
+
+    partial void OnSearchTextChanged(string value) => ApplyFilters();
+
+    partial void OnSelectedAccessLevelChanged(string value) => ApplyFilters();
+
+    partial void OnSelectedOwnershipChanged(string value) => ApplyFilters();
+
+    partial void OnSelectedItemTypeChanged(string value) => ApplyFilters();
+
+    partial void OnModifiedWithinChanged(string value) => ApplyFilters();
+
+    /// <summary>Delete Workspace depends on the location picked.</summary>
+    partial void OnSelectedLocationChanged(string value)
+    {
+        NotifyWorkspaceDeleteState();
+        ApplyFilters();
+    }
+
+    partial void OnSelectedLayoutChanged(string value)
+    {
+        OnPropertyChanged(nameof(IsVisualLayout));
+        OnPropertyChanged(nameof(IsGridLayout));
+        OnPropertyChanged(nameof(UseGridLayout));
+        OnPropertyChanged(nameof(ShowVisualMap));
+        UserPrefs.SaveHomeLayout(value);
+    }
+
+    /// <summary>A mode picked in the view switch; SetViewMode's own change is suppressed.</summary>
+    partial void OnSelectedViewModeChanged(string value)
+    {
+        if (!_suppressViewMode)
+            _ = ApplyViewModeAsync(value);
     }
 
     public MainViewModel(IAuthService auth, ISmartsheetApiClient api)

@@ -47,4 +47,26 @@ public class LocalStoreTests
         Assert.DoesNotContain("skipped at error level", after);
         Assert.Contains("kept at error level", after);
     }
+
+    [Fact]
+    public void The_visual_map_layout_saved_in_one_run_is_loaded_in_the_next()
+    {
+        VisualMapLayoutStore.SavePosition("ws:me|Team", 120, 80);
+        VisualMapLayoutStore.SaveSnapshot(null, zoom: 1.5, padX: 400, padY: 300, scrollX: 55, scrollY: 66);
+        VisualMapLayoutStore.SetZoomInMemory(0.5);
+
+        VisualMapLayoutStore.Load();
+
+        Assert.True(VisualMapLayoutStore.HasCamera);
+        Assert.Equal((1.5, 400.0, 300.0, 55.0, 66.0), (VisualMapLayoutStore.Zoom, VisualMapLayoutStore.PadX,
+            VisualMapLayoutStore.PadY, VisualMapLayoutStore.ScrollX, VisualMapLayoutStore.ScrollY));
+        Assert.True(VisualMapLayoutStore.TryGet("WS:ME|TEAM", out var point));
+        Assert.Equal((120.0, 80.0), (point.X, point.Y));
+
+        File.WriteAllText(VisualMapLayoutStore.FileLocation, """{"Zoom":9,"HasCamera":false,"Positions":{}}""");
+        VisualMapLayoutStore.Load();
+        Assert.Equal((2.4, 400.0, 0.0), (VisualMapLayoutStore.Zoom, VisualMapLayoutStore.PadX, VisualMapLayoutStore.ScrollX));
+        Assert.False(VisualMapLayoutStore.TryGet("ws:me|Team", out _));
+        VisualMapLayoutStore.Reset();
+    }
 }
