@@ -213,14 +213,14 @@ public static class ItemTypeIcons
     /// <summary>
     /// Brushes are frozen before use so the finished drawing can be frozen as a whole.
     /// </summary>
-    private static SolidColorBrush FreezeBrush(Color color)
+    internal static SolidColorBrush FreezeBrush(Color color)
     {
         var brush = new SolidColorBrush(color);
         brush.Freeze();
         return brush;
     }
 
-    private static ImageSource FreezeDrawing(DrawingGroup group)
+    internal static ImageSource FreezeDrawing(DrawingGroup group)
     {
         group.Freeze();
         var image = new DrawingImage(group);

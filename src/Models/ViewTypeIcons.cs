@@ -20,8 +20,8 @@ public static class ViewTypeIcons
             return cached;
         }
 
-        var stroke = FreezeBrush(Color.FromRgb(0x7C, 0x3A, 0xED));
-        var fill = FreezeBrush(Color.FromRgb(0xED, 0xE9, 0xFE));
+        var stroke = ItemTypeIcons.FreezeBrush(Color.FromRgb(0x7C, 0x3A, 0xED));
+        var fill = ItemTypeIcons.FreezeBrush(Color.FromRgb(0xED, 0xE9, 0xFE));
         var pen = new Pen(stroke, 1.6) { LineJoin = PenLineJoin.Round };
         pen.Freeze();
 
@@ -59,17 +59,8 @@ public static class ViewTypeIcons
             }
         }
 
-        group.Freeze();
-        var image = new DrawingImage(group);
-        image.Freeze();
+        var image = ItemTypeIcons.FreezeDrawing(group);
         Cache[view] = image;
         return image;
-    }
-
-    private static SolidColorBrush FreezeBrush(Color color)
-    {
-        var brush = new SolidColorBrush(color);
-        brush.Freeze();
-        return brush;
     }
 }
