@@ -36,7 +36,7 @@ public static class SmartsheetDeletedItemsClient
     }
 
     /// <summary>The trash list's type codes: 2 sheet, 3 report, 8 dashboard.</summary>
-    internal static string UniqueId(long id, string itemType) => itemType switch
+    private static string UniqueId(long id, string itemType) => itemType switch
     {
         ItemTypes.Report => $"3:{id}",
         ItemTypes.Dashboard => $"8:{id}",
