@@ -61,9 +61,9 @@ internal static class SheetFormJson
                 var relatedSheet = MatchRelatedSheet(hitName, relatedSheets);
                 if (!IsFormType(type) && relatedSheet == null)
                     continue;
-                // The matched sheet's id takes precedence over any parent id carried by the hit
-                // itself.
-                var form = MapForm(hit, relatedSheet?.Id ?? ReadParentId(hit));
+                // A parent id carried by the hit itself takes precedence over the sheet matched by
+                // name.
+                var form = MapForm(hit, ReadParentId(hit) ?? relatedSheet?.Id);
                 // MapForm returns null when the hit has no non-zero id under any of its keys. For
                 // a hit linked to a sheet a form is built anyway, with Id taken from objectId or
                 // left at 0. Dedup then keys it by sheet and name.

@@ -364,11 +364,7 @@ public static class SheetImportPackager
         }
 
         var packages = new List<ImportSheetPackage>();
-        // Unlike EnumerateExcelFiles, this search skips ".xlsm", so macro workbooks inside
-        // archives are not packaged even though the preview lists them.
-        foreach (var excel in Directory.GetFiles(tempRoot, "*.xlsx", SearchOption.AllDirectories)
-                     .Concat(Directory.GetFiles(tempRoot, "*.xls", SearchOption.AllDirectories))
-                     .Where(f => !Path.GetFileName(f).StartsWith("~$", StringComparison.Ordinal)))
+        foreach (var excel in EnumerateExcelFiles(tempRoot))
         {
             var dir = Path.GetDirectoryName(excel) ?? tempRoot;
             packages.Add(new ImportSheetPackage

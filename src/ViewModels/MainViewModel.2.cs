@@ -316,9 +316,9 @@ public partial class MainViewModel : ObservableObject
             {
                 var sheet = sheets[i];
                 LoadingMessage = $"Exporting “{sheet.Name}” ({i + 1} of {sheets.Count})…";
-                // Files are named from the sanitized sheet name, so two sheets whose names
-                // sanitize the same overwrite each other in the temp folder and the zip.
-                var path = Path.Combine(tempRoot, SanitizeFileName(sheet.Name) + ".xlsx");
+                // Files are named from the sanitized sheet name; two sheets whose names sanitize
+                // the same get "name (2)" and so on, so both reach the zip.
+                var path = MakeUniquePath(Path.Combine(tempRoot, SanitizeFileName(sheet.Name) + ".xlsx"));
                 await _api.ExportSheetToExcelAsync(sheet.Id, path);
                 singlePath = path;
                 ok++;

@@ -230,8 +230,9 @@ namespace SheetExplorer.ViewModels
                     _allSheets.RemoveAll(s => s.Id == item.Id);
                 _workspaces.RemoveAll(w => w.Id == workspace.Id);
                 _knownWorkspaces.Remove(workspace.Name);
-                // Clearing this lets EnsureTrashPrefetch run again.
+                // Clearing these lets EnsureTrashPrefetch run again.
                 _trashPrefetched = false; // so the next visit to Deleted Items refreshes
+                _trashPrefetchStarted = false;
 
                 SetViewMode("All Items");
                 RebuildLocationOptions();

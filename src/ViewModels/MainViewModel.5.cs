@@ -241,12 +241,10 @@ public partial class MainViewModel : ObservableObject
             if (!string.Equals(SelectedLocation, "All", StringComparison.OrdinalIgnoreCase) &&
                 !string.IsNullOrWhiteSpace(SelectedLocation))
             {
-                // Matches an exact location, any sub-path under it, or any location containing the
-                // name anywhere.
+                // Matches an exact location or any sub-path under it.
                 source = source.Where(s =>
                     string.Equals(s.Location, SelectedLocation, StringComparison.OrdinalIgnoreCase) ||
-                    (s.Location?.StartsWith(SelectedLocation + " /", StringComparison.OrdinalIgnoreCase) ?? false) ||
-                    (s.Location?.Contains(SelectedLocation, StringComparison.OrdinalIgnoreCase) ?? false));
+                    (s.Location?.StartsWith(SelectedLocation + " /", StringComparison.OrdinalIgnoreCase) ?? false));
             }
 
             // When OwnerId is missing, owner-level access is taken as ownership, and any other

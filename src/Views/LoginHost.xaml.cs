@@ -379,7 +379,7 @@ public partial class LoginHost : UserControl
             var result = await Browser.CoreWebView2.ExecuteScriptAsync("""
 (() => {
   const textOf = (el) => ((el.innerText || el.textContent || el.value || '') + '').replace(/\s+/g,' ').trim();
-  const isAllow = (el) => /^allow(\\s+access)?$|^accept$|^authorize$/i.test(textOf(el));
+  const isAllow = (el) => /^allow(\s+access)?$|^accept$|^authorize$/i.test(textOf(el));
   const nodes = Array.from(document.querySelectorAll('button, input[type="submit"], input[type="button"], a, [role="button"]'));
   const allow = nodes.find(isAllow);
   if (!allow) return 'miss';
@@ -423,7 +423,7 @@ public partial class LoginHost : UserControl
     const allow = nodes.find(el => {
       if (isAllow(el)) return true;
       const aria = (el.getAttribute('aria-label') || '').replace(/\s+/g,' ').trim();
-      return /^allow(\\s+access)?$/i.test(aria);
+      return /^allow(\s+access)?$/i.test(aria);
     });
     if (!allow) return false;
     try {

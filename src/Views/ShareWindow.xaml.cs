@@ -166,8 +166,8 @@ public partial class ShareWindow : Window
         {
             _suppressGeneralAccess = true;
             var status = await _api.GetPublishStatusAsync(_item);
-            // Anything but an explicit false, including null, shows "Anyone with the link".
-            GeneralAccessBox.SelectedIndex = status.AnyoneWithLink != false ? 1 : 0;
+            // Only an explicit true shows "Anyone with the link"; null stays Restricted.
+            GeneralAccessBox.SelectedIndex = status.AnyoneWithLink == true ? 1 : 0;
         }
         catch (Exception ex)
         {

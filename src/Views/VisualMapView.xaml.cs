@@ -831,12 +831,12 @@ public partial class VisualMapView : UserControl
     }
 
     /// <summary>
-    /// Handles any button press. The left button here pans immediately, even before the left-button
-    /// handler below runs, unless the press is on a scroll bar or a button.
+    /// Handles any button press. The middle button pans from anywhere, unless the press is on a
+    /// scroll bar or a button; the left button is left to the left-button handler below.
     /// </summary>
     private void Scroller_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
-        if (e.ChangedButton != MouseButton.Left || e.OriginalSource is not DependencyObject src)
+        if (e.ChangedButton != MouseButton.Middle || e.OriginalSource is not DependencyObject src)
             return;
         if (IsInScrollBar(src) || IsOverlayControl(src))
             return;
@@ -1008,7 +1008,7 @@ public partial class VisualMapView : UserControl
 
     private void OnMouseUp(object sender, MouseButtonEventArgs e)
     {
-        if (e.ChangedButton == MouseButton.Left && _panning)
+        if (e.ChangedButton == MouseButton.Middle && _panning)
             EndPan();
     }
 
@@ -1297,6 +1297,7 @@ public partial class VisualMapView : UserControl
         {
             // Skips selection when a child has already handled this release, such as the icon
             // activating the item.
+            _itemDragCandidate = null;
             if (e.Handled)
                 return; // double-click already activated
             ItemSelected?.Invoke(this, item);
@@ -1315,7 +1316,6 @@ public partial class VisualMapView : UserControl
         card.MouseRightButtonUp += (_, e) =>
         {
             SelectedItem = item;
-            ItemSelected?.Invoke(this, item);
             ItemContextRequested?.Invoke(card, item);
             e.Handled = true;
         };
@@ -1756,10 +1756,6 @@ public partial class VisualMapView : UserControl
             };
 
             var path = VisualMapPdf.ExportAndOpen(MapCanvas, info);
-            // Zoom is restored only on success. If the export throws, the map stays at zoom 1
-            // until the next zoom change.
-            ZoomTransform.ScaleX = zoomBefore;
-            ZoomTransform.ScaleY = zoomBefore;
             if ((Window.GetWindow(this))?.DataContext is MainViewModel vm)
                 vm.StatusText = "Opened visual PDF: " + path;
         }
@@ -1768,6 +1764,11 @@ public partial class VisualMapView : UserControl
             CrashLog.Write(ex);
             MessageBox.Show("Could not create the PDF.\n" + ex.Message, "Print to PDF",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        finally
+        {
+            ZoomTransform.ScaleX = zoomBefore;
+            ZoomTransform.ScaleY = zoomBefore;
         }
     }
 

@@ -23,4 +23,14 @@ public class FormJsonTests
         var hit = Assert.Single(SheetFormJson.ParseSearch(search, sheets));
         Assert.Equal((301L, 13L), (hit.Id, hit.LinkedSheetId!.Value));
     }
+
+    [Fact]
+    public void A_search_hit_that_names_its_own_sheet_keeps_it_over_a_longer_name_match()
+    {
+        const string search = """
+            {"results":[{"text":"Plan Review Request","objectType":"form","objectId":401,"sheetId":14}]}
+            """;
+        var sheets = new List<SheetItem> { new() { Id = 14, Name = "Plan" }, new() { Id = 15, Name = "Plan Review" } };
+        Assert.Equal(14L, Assert.Single(SheetFormJson.ParseSearch(search, sheets)).LinkedSheetId);
+    }
 }

@@ -57,4 +57,15 @@ public class ImportPackagerTests
         Assert.Contains(sheet.Attachments, a => a.RowNumber == 3 && a.DisplayName == "photo.png");
         Assert.Contains(sheet.Attachments, a => a.RowNumber is null && a.DisplayName == "notes.txt");
     }
+
+    [Fact]
+    public void A_macro_workbook_inside_a_zip_is_packaged()
+    {
+        var root = TestSetup.NewTempFolder();
+        File.WriteAllText(Path.Combine(root, "Macros.xlsm"), "x");
+        var zip = Path.Combine(TestSetup.NewTempFolder(), "macros.zip");
+        ZipFile.CreateFromDirectory(root, zip);
+
+        Assert.Equal("Macros", Assert.Single(SheetImportPackager.BuildPackages([zip])).SheetName);
+    }
 }
