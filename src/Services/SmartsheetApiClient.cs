@@ -1346,10 +1346,13 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         }
     }
 
-    /// <summary>Downloads each file attachment, named after its row number, or Sheet_ for the rest.</summary>
+    /// <summary>
+    /// Downloads each file attachment of the sheet and its rows, named after its row number, or
+    /// Sheet_ for the rest.
+    /// </summary>
     private async Task BackupAttachmentsAsync(long sheetId, string folder, CancellationToken cancellationToken)
     {
-        using HttpResponseMessage response = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}?include=attachments", cancellationToken);
+        using HttpResponseMessage response = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}", cancellationToken);
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         EnsureSuccess(response, body);
         using StjDocument doc = StjDocument.Parse(body);
@@ -1362,7 +1365,12 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
             }
         }
 
-        if (!doc.RootElement.TryGetProperty("attachments", out StjElement attachments) || attachments.ValueKind != JsonValueKind.Array)
+        // The sheet itself lists only its own attachments; this list holds the rows' too.
+        using HttpResponseMessage listed = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}/attachments?includeAll=true", cancellationToken);
+        string listedBody = await listed.Content.ReadAsStringAsync(cancellationToken);
+        EnsureSuccess(listed, listedBody);
+        using StjDocument listedDoc = StjDocument.Parse(listedBody);
+        if (!TryGetDataArray(listedDoc.RootElement, out StjElement attachments))
         {
             return;
         }

@@ -56,22 +56,17 @@ internal static partial class Endpoints
                 : (object)new { id = f.Id, name = f.Name, permalink = Permalink(f) })
             .ToList();
 
-    /// <summary>Resolves a move/copy destination to (workspaceId, folderId); the user needs ADMIN there.</summary>
-    private static (long? WorkspaceId, long? FolderId) Destination(Store s, LocationBody body)
+    /// <summary>Resolves a move/copy destination to a workspace id (null: home); the user needs ADMIN there.</summary>
+    private static long? Destination(Store s, LocationBody body)
     {
         switch (body.DestinationType?.ToLowerInvariant())
         {
             case "home":
-                return (null, null);
+                return null;
             case "workspace":
-                return (s.WritableWorkspace(body.DestinationId ?? throw ApiException.BadRequest("destinationId is required."), "ADMIN").Id, null);
-            case "folder":
-                var folder = s.Folders.GetValueOrDefault(body.DestinationId ?? throw ApiException.BadRequest("destinationId is required."))
-                    ?? throw ApiException.NotFound();
-                s.WritableWorkspace(folder.WorkspaceId, "ADMIN");
-                return (folder.WorkspaceId, folder.Id);
+                return s.WritableWorkspace(body.DestinationId ?? throw ApiException.BadRequest("destinationId is required."), "ADMIN").Id;
             default:
-                throw ApiException.BadRequest("destinationType must be \"workspace\", \"folder\" or \"home\".");
+                throw ApiException.BadRequest("destinationType must be \"workspace\" or \"home\".");
         }
     }
 
@@ -139,11 +134,11 @@ internal static partial class Endpoints
                 lock (s.Gate)
                 {
                     var it = s.Writable(id, kind, "ADMIN");
-                    (it.WorkspaceId, it.FolderId) = Destination(s, body);
+                    (it.WorkspaceId, it.FolderId) = (Destination(s, body), null);
                     s.Touch(it);
                     if (kind == ItemKind.Sheet)
                         s.RecordLocked("SHEET", "MOVE", it.Id,
-                            Details(it, ("destinationType", body.DestinationType!.ToLowerInvariant()), ("destinationId", it.FolderId ?? it.WorkspaceId)));
+                            Details(it, ("destinationType", body.DestinationType!.ToLowerInvariant()), ("destinationId", it.WorkspaceId)));
                     return Api.Ok(Summary(s, it, false));
                 }
             });
@@ -154,8 +149,7 @@ internal static partial class Endpoints
                 lock (s.Gate)
                 {
                     var source = s.Readable(id, kind);
-                    var (ws, folder) = Destination(s, body);
-                    var copy = s.NewItem(kind, string.IsNullOrWhiteSpace(body.NewName) ? source.Name : body.NewName, ws, folder, Store.UserEmail);
+                    var copy = s.NewItem(kind, string.IsNullOrWhiteSpace(body.NewName) ? source.Name : body.NewName, Destination(s, body), null, Store.UserEmail);
                     if (kind == ItemKind.Sheet)
                     {
                         CopySheetContents(s, source, copy, Api.Includes(r, "data"), Api.Includes(r, "attachments"), Api.Includes(r, "discussions"));
@@ -258,17 +252,14 @@ internal static partial class Endpoints
         var rowIds = new Dictionary<long, long>();
         if (data)
             foreach (var row in from.Rows)
-            {
-                var values = from.Columns.Select(c => row.Cells.GetValueOrDefault(c.Id));
-                var nr = s.AddRowLocked(to, values, row.ParentId is long p && rowIds.TryGetValue(p, out var np) ? np : null, Store.UserEmail);
-                rowIds[row.Id] = nr.Id;
-            }
-        long? NewParent(string type, long id) => type == "SHEET" ? null : rowIds.TryGetValue(id, out var n) ? n : -1;
+                rowIds[row.Id] = s.AddRowLocked(to, from.Columns.Select(c => row.Cells.GetValueOrDefault(c.Id)), Store.UserEmail).Id;
+        // The program asks for data whenever it asks for attachments or discussions, so every row is there.
+        long? NewParent(string type, long id) => type == "SHEET" ? null : rowIds[id];
         if (attachments)
-            foreach (var a in from.Attachments.Where(a => NewParent(a.ParentType, a.ParentId) != -1).ToList())
+            foreach (var a in from.Attachments.ToList())
                 s.AttachLocked(to, a.Name, a.Bytes, a.MimeType, NewParent(a.ParentType, a.ParentId), a.CreatedBy);
         if (discussions)
-            foreach (var d in from.Discussions.Where(d => d.Comments.Count > 0 && NewParent(d.ParentType, d.ParentId) != -1).ToList())
+            foreach (var d in from.Discussions.Where(d => d.Comments.Count > 0).ToList())
             {
                 var nd = s.DiscussLocked(to, d.Title, d.Comments[0].Text, NewParent(d.ParentType, d.ParentId), d.CreatedBy);
                 foreach (var c in d.Comments.Skip(1)) s.CommentLocked(nd, c.Text, c.CreatedBy);

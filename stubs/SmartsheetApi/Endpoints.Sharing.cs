@@ -1,11 +1,11 @@
 // Stand-in for the Smartsheet REST API 2.0, used by SheetExplorer's tests and local runs.
 // Shares (items and workspaces), publish settings, the event log and search.
 using System.Globalization;
-using System.Text.Json;
 
 namespace SmartsheetApi;
 
 internal sealed record ShareBody(string? Email, string? AccessLevel);
+internal sealed record PublishBody(bool? ReadOnlyLiteEnabled, bool? ReadOnlyFullEnabled, bool? ReadWriteEnabled, string? ReadOnlyFullAccessibleBy);
 
 internal static partial class Endpoints
 {
@@ -41,10 +41,8 @@ internal static partial class Endpoints
     private static object PublishJson(PublishSettings p) => new
     {
         readOnlyLiteEnabled = p.ReadOnlyLiteEnabled, readOnlyFullEnabled = p.ReadOnlyFullEnabled, readWriteEnabled = p.ReadWriteEnabled,
-        icalEnabled = p.IcalEnabled, readOnlyFullAccessibleBy = p.ReadOnlyFullAccessibleBy, readWriteAccessibleBy = p.ReadWriteAccessibleBy,
+        readOnlyFullAccessibleBy = p.ReadOnlyFullAccessibleBy, readWriteAccessibleBy = p.ReadWriteAccessibleBy,
         readOnlyFullDefaultView = p.ReadOnlyFullDefaultView, readWriteDefaultView = p.ReadWriteDefaultView,
-        readOnlyFullUrl = p.ReadOnlyFullEnabled ? $"{Store.WebBase}/b/publish/view/{p.Token}" : null,
-        readWriteUrl = p.ReadWriteEnabled ? $"{Store.WebBase}/b/publish/edit/{p.Token}" : null,
     };
 
     public static void MapSharing(RouteGroupBuilder api)
@@ -67,10 +65,7 @@ internal static partial class Endpoints
 
             api.MapPost($"/{coll}/{{id:long}}/shares", async (long id, HttpRequest r, Store s) =>
             {
-                var body = await Api.Body<JsonElement>(r);
-                var wanted = body.ValueKind == JsonValueKind.Array ? body.Deserialize<List<ShareBody>>(JsonSerializerOptions.Web)!
-                    : body.ValueKind == JsonValueKind.Object ? [body.Deserialize<ShareBody>(JsonSerializerOptions.Web)!]
-                    : throw ApiException.BadRequest("Expected an array of {\"email\",\"accessLevel\"}.");
+                var wanted = await Api.Body<List<ShareBody>>(r);
                 var checkedShares = wanted.Select(w => (
                     Email: w.Email?.Trim() is { Length: > 2 } e && e.Contains('@') ? e : throw ApiException.BadRequest("A valid email is required."),
                     Level: ValidLevel(w.AccessLevel))).ToList();
@@ -126,29 +121,19 @@ internal static partial class Endpoints
 
             api.MapPut($"/{coll}/{{id:long}}/publish", async (long id, HttpRequest r, Store s) =>
             {
-                var body = await Api.Body<JsonElement>(r);
-                if (body.ValueKind != JsonValueKind.Object) throw ApiException.BadRequest("Expected a JSON object.");
-                bool? Bool(string name) => !body.TryGetProperty(name, out var v) ? null
-                    : v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : throw ApiException.BadRequest($"{name} must be true or false.");
-                string? Audience(string name) => !body.TryGetProperty(name, out var v) ? null
-                    : v.ValueKind == JsonValueKind.String && v.GetString()!.ToUpperInvariant() is "ALL" or "ORG" or "SHARED" ? v.GetString()!.ToUpperInvariant()
-                    : throw ApiException.BadRequest($"{name} must be ALL, ORG or SHARED.");
-                var (lite, full, write, ical) = (Bool("readOnlyLiteEnabled"), Bool("readOnlyFullEnabled"), Bool("readWriteEnabled"), Bool("icalEnabled"));
-                var (fullBy, writeBy) = (Audience("readOnlyFullAccessibleBy"), Audience("readWriteAccessibleBy"));
+                var body = await Api.Body<PublishBody>(r);
                 lock (s.Gate)
                 {
                     var it = s.Writable(id, itemKind, "ADMIN");
                     var p = it.Publish;
-                    p.ReadOnlyLiteEnabled = lite ?? p.ReadOnlyLiteEnabled;
-                    p.ReadOnlyFullEnabled = full ?? p.ReadOnlyFullEnabled;
-                    p.ReadWriteEnabled = write ?? p.ReadWriteEnabled;
-                    p.IcalEnabled = ical ?? p.IcalEnabled;
-                    p.ReadOnlyFullAccessibleBy = fullBy ?? p.ReadOnlyFullAccessibleBy;
-                    p.ReadWriteAccessibleBy = writeBy ?? p.ReadWriteAccessibleBy;
+                    p.ReadOnlyLiteEnabled = body.ReadOnlyLiteEnabled ?? p.ReadOnlyLiteEnabled;
+                    p.ReadOnlyFullEnabled = body.ReadOnlyFullEnabled ?? p.ReadOnlyFullEnabled;
+                    p.ReadWriteEnabled = body.ReadWriteEnabled ?? p.ReadWriteEnabled;
+                    p.ReadOnlyFullAccessibleBy = body.ReadOnlyFullAccessibleBy ?? p.ReadOnlyFullAccessibleBy;
                     s.RecordLocked("PUBLISH", "UPDATE", it.Id, new Dictionary<string, object?>
                     {
                         [IdKey(itemKind)] = it.Id, ["readOnlyLiteEnabled"] = p.ReadOnlyLiteEnabled, ["readOnlyFullEnabled"] = p.ReadOnlyFullEnabled,
-                        ["readWriteEnabled"] = p.ReadWriteEnabled, ["icalEnabled"] = p.IcalEnabled,
+                        ["readWriteEnabled"] = p.ReadWriteEnabled,
                     });
                     return Api.Ok(PublishJson(p));
                 }

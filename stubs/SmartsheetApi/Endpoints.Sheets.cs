@@ -33,13 +33,18 @@ internal static partial class Endpoints
         _ => v.ToString(),
     };
 
-    private static object RowJson(Store s, Item sheet, Row row, int rowNumber) => new
+    private static object RowJson(Store s, Item sheet, Row row, int rowNumber, bool attachments) => new
     {
-        id = row.Id, rowNumber, parentId = row.ParentId, createdAt = Api.Iso(row.CreatedAt), modifiedAt = Api.Iso(row.ModifiedAt),
+        id = row.Id, rowNumber, createdAt = Api.Iso(row.CreatedAt), modifiedAt = Api.Iso(row.ModifiedAt),
         createdBy = Person(s, row.CreatedBy),
         cells = sheet.Columns.Select(c => (c.Id, v: row.Cells.GetValueOrDefault(c.Id)))
             .Select(x => new { columnId = x.Id, value = x.v, displayValue = Display(x.v) }).ToList(),
+        attachments = attachments ? AttachmentsOf(s, sheet, "ROW", row.Id) : null,
     };
+
+    /// <summary>As the service answers include=attachments: the sheet's own at the top, each row's in its row.</summary>
+    private static List<object> AttachmentsOf(Store s, Item sheet, string parentType, long parentId) =>
+        sheet.Attachments.Where(a => a.ParentType == parentType && a.ParentId == parentId).Select(a => AttachmentJson(s, a)).ToList();
 
     private static object AttachmentJson(Store s, Attachment a) => new
     {
@@ -71,9 +76,9 @@ internal static partial class Endpoints
             owner = it.OwnerEmail, ownerId = s.GetPersonLocked(it.OwnerEmail).Id,
             workspace = ws == null ? null : new { id = ws.Id, name = ws.Name },
             columns = it.Columns.Select(ColumnJson).ToList(),
-            rows = rows.Select(x => RowJson(s, it, x.row, x.number)).ToList(),
+            rows = rows.Select(x => RowJson(s, it, x.row, x.number, Api.Includes(r, "attachments"))).ToList(),
             discussions = Api.Includes(r, "discussions") ? it.Discussions.Select(d => DiscussionJson(s, d, true)).ToList() : null,
-            attachments = Api.Includes(r, "attachments") ? it.Attachments.Select(a => AttachmentJson(s, a)).ToList() : null,
+            attachments = Api.Includes(r, "attachments") ? AttachmentsOf(s, it, "SHEET", it.Id) : null,
         };
     }
 
@@ -156,7 +161,7 @@ internal static partial class Endpoints
                 var ws = s.WritableWorkspace(id, "ADMIN");
                 var sheet = s.NewItem(ItemKind.Sheet, name, ws.Id, null, Store.UserEmail);
                 for (int i = 0; i < titles.Count; i++) sheet.Columns.Add(new Column { Id = s.NextId(), Title = titles[i], Primary = i == 0 });
-                foreach (var values in rows) s.AddRowLocked(sheet, values, null, Store.UserEmail);
+                foreach (var values in rows) s.AddRowLocked(sheet, values, Store.UserEmail);
                 s.RecordLocked("SHEET", "CREATE", sheet.Id, Details(sheet, ("source", "IMPORT"), ("rowCount", sheet.Rows.Count)));
                 return Api.Ok(Created(s, sheet));
             }

@@ -68,7 +68,6 @@ public sealed class Column
 public sealed class Row
 {
     public long Id { get; init; }
-    public long? ParentId { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime ModifiedAt { get; set; }
     public string CreatedBy { get; set; } = Store.UserEmail;
@@ -88,12 +87,10 @@ public sealed class PublishSettings
     public bool ReadOnlyLiteEnabled { get; set; }
     public bool ReadOnlyFullEnabled { get; set; }
     public bool ReadWriteEnabled { get; set; }
-    public bool IcalEnabled { get; set; }
     public string ReadOnlyFullAccessibleBy { get; set; } = "ALL";
     public string ReadWriteAccessibleBy { get; set; } = "ALL";
     public string ReadOnlyFullDefaultView { get; set; } = "GRID";
     public string ReadWriteDefaultView { get; set; } = "GRID";
-    public string Token { get; init; } = Store.RandomToken();
 }
 
 /// <summary>A file attached to a sheet (ParentType "SHEET") or to one of its rows ("ROW").</summary>

@@ -45,8 +45,6 @@ public sealed class Store
     public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromHours(1);
     /// <summary>Number of successful refresh_token grants.</summary>
     public int RefreshGrants { get; private set; }
-    /// <summary>Number of successful authorization_code grants.</summary>
-    public int AuthorizationCodeGrants { get; private set; }
 
     // ---------------------------------------------------------------- arranging (for tests)
 
@@ -90,15 +88,9 @@ public sealed class Store
             for (int i = 0; i < titles.Count; i++)
                 sheet.Columns.Add(new Column { Id = NextId(), Title = titles[i], Primary = i == 0 });
             foreach (var values in rows ?? [])
-                AddRowLocked(sheet, values, null, sheet.OwnerEmail);
+                AddRowLocked(sheet, values, sheet.OwnerEmail);
             return sheet;
         }
-    }
-
-    /// <summary>Appends a row to a sheet (values by column position), optionally under a parent row.</summary>
-    public Row AddRow(long sheetId, IEnumerable<object?> values, long? parentId = null, string? createdByEmail = null)
-    {
-        lock (Gate) return AddRowLocked(Sheet(sheetId), values, parentId, createdByEmail ?? UserEmail);
     }
 
     public Item AddReport(string name, long? workspaceId = null, long? folderId = null, string? ownerEmail = null)
@@ -130,17 +122,6 @@ public sealed class Store
             var rule = new AutomationRule { Id = NextId(), Name = name, Enabled = enabled, CreatedAt = Now(), CreatedBy = createdByEmail ?? UserEmail };
             Sheet(sheetId).AutomationRules.Add(rule);
             return rule;
-        }
-    }
-
-    public CrossSheetReference AddCrossSheetReference(long sheetId, string? name = null)
-    {
-        lock (Gate)
-        {
-            var sheet = Sheet(sheetId);
-            var reference = new CrossSheetReference { Id = NextId(), Name = name ?? $"{sheet.Name} Range {sheet.CrossSheetReferences.Count + 1}" };
-            sheet.CrossSheetReferences.Add(reference);
-            return reference;
         }
     }
 
@@ -185,27 +166,10 @@ public sealed class Store
         lock (Gate) return RecordLocked(objectType, action, objectId, details ?? new Dictionary<string, object?>(), userEmail ?? UserEmail);
     }
 
-    /// <summary>Issues a valid access token without the OAuth round trip.</summary>
-    public string IssueAccessToken()
-    {
-        lock (Gate) return NewAccessTokenLocked();
-    }
-
-    /// <summary>The person with this e-mail (known from then on, with an id assigned now if new).</summary>
-    public Person GetPerson(string email)
-    {
-        lock (Gate) return GetPersonLocked(email);
-    }
-
     // ---------------------------------------------------------------- inspecting (for tests)
 
     public Item? GetItem(long id) { lock (Gate) return Items.GetValueOrDefault(id); }
     public Workspace? GetWorkspace(long id) { lock (Gate) return Workspaces.GetValueOrDefault(id); }
-    public Folder? GetFolder(long id) { lock (Gate) return Folders.GetValueOrDefault(id); }
-    public IReadOnlyList<Item> ListItems() { lock (Gate) return Items.Values.ToList(); }
-    public IReadOnlyList<Workspace> ListWorkspaces() { lock (Gate) return Workspaces.Values.ToList(); }
-    public IReadOnlyList<StoredEvent> ListEvents() { lock (Gate) return Events.ToList(); }
-    public IReadOnlyList<(string Type, long ObjectId)> ListFavorites() { lock (Gate) return Favorites.ToList(); }
 
     // ---------------------------------------------------------------- OAuth (internal)
 
@@ -225,7 +189,6 @@ public sealed class Store
             {
                 if (!_codes.TryGetValue(value, out var forClient) || forClient != clientId) return null;
                 _codes.Remove(value);
-                AuthorizationCodeGrants++;
             }
             else
             {
@@ -318,11 +281,10 @@ public sealed class Store
         return item;
     }
 
-    internal Row AddRowLocked(Item sheet, IEnumerable<object?> values, long? parentId, string createdBy)
+    internal Row AddRowLocked(Item sheet, IEnumerable<object?> values, string createdBy)
     {
-        if (parentId is long p && sheet.Rows.All(r => r.Id != p)) throw new ArgumentException($"No row {p} in sheet {sheet.Id}.");
         var now = Now();
-        var row = new Row { Id = NextId(), ParentId = parentId, CreatedAt = now, ModifiedAt = now, CreatedBy = createdBy };
+        var row = new Row { Id = NextId(), CreatedAt = now, ModifiedAt = now, CreatedBy = createdBy };
         int i = 0;
         foreach (var value in values)
         {
