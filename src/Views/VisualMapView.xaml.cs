@@ -1199,6 +1199,7 @@ public partial class VisualMapView : UserControl
         };
         icon.MouseLeftButtonUp += (_, e) =>
         {
+            _itemDragCandidate = null;
             ItemActivated?.Invoke(this, item);
             e.Handled = true;
         };
