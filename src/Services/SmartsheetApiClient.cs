@@ -209,7 +209,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         };
     }
 
-    private static string SanitizeFileName(string name)
+    internal static string SanitizeFileName(string name)
     {
         // Each character the OS forbids in file names becomes '_'. A name that ends up blank falls
         // back to "sheet".

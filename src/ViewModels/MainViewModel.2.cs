@@ -295,7 +295,7 @@ public partial class MainViewModel : ObservableObject
         };
         var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
         // The sheet name is added to the suggested file name only for a single sheet.
-        var suffix = sheets.Count == 1 ? "_" + SanitizeFileName(sheets[0].Name) : "";
+        var suffix = sheets.Count == 1 ? "_" + SmartsheetApiClient.SanitizeFileName(sheets[0].Name) : "";
         dialog.FileName = zip
             ? $"SheetExplorer_ExportToExcel_{stamp}{suffix}.zip"
             : $"SheetExplorer_ExportToExcel_{stamp}{suffix}.xlsx";
@@ -318,7 +318,7 @@ public partial class MainViewModel : ObservableObject
                 LoadingMessage = $"Exporting “{sheet.Name}” ({i + 1} of {sheets.Count})…";
                 // Files are named from the sanitized sheet name; two sheets whose names sanitize
                 // the same get "name (2)" and so on, so both reach the zip.
-                var path = MakeUniquePath(Path.Combine(tempRoot, SanitizeFileName(sheet.Name) + ".xlsx"));
+                var path = MakeUniquePath(Path.Combine(tempRoot, SmartsheetApiClient.SanitizeFileName(sheet.Name) + ".xlsx"));
                 await _api.ExportSheetToExcelAsync(sheet.Id, path);
                 singlePath = path;
                 ok++;

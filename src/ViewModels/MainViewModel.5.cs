@@ -401,15 +401,6 @@ public partial class MainViewModel : ObservableObject
             .ToList();
     }
 
-private static string SanitizeFileName(string name)
-    {
-        // Each character the OS forbids in file names becomes '_'. A name that ends up blank falls
-        // back to "sheet".
-        foreach (var c in Path.GetInvalidFileNameChars())
-            name = name.Replace(c, '_');
-        return string.IsNullOrWhiteSpace(name) ? "sheet" : name.Trim();
-    }
-
     private static string MakeUniquePath(string path)
     {
         if (!File.Exists(path))
