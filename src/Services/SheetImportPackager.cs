@@ -385,13 +385,13 @@ public static class SheetImportPackager
         if (!Directory.Exists(attDir))
             return [];
 
-        // Only the top level of "attachments" is read here, while the zip preview matches nested
-        // subfolders too. "discussions.json" is not excluded on disk, unlike in the zip check.
-        return Directory.GetFiles(attDir)
+        // Nested subfolders are read and both discussions files left out, as the zip preview does.
+        return Directory.GetFiles(attDir, "*", SearchOption.AllDirectories)
             .Where(f => !string.Equals(
                 Path.GetFileName(f),
                 "comments.json",
-                StringComparison.OrdinalIgnoreCase))
+                StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(Path.GetFileName(f), "discussions.json", StringComparison.OrdinalIgnoreCase))
             .ToList();
     }
 

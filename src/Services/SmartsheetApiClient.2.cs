@@ -44,12 +44,12 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
 
         // Each source is tried on its own, so a failing event feed still leaves the sheet-based
         // history, and the other way round. Failures are only logged, which means the result may
-        // be empty rather than an error.
+        // be empty rather than an error; a cancellation of this call is passed on.
         try
         {
             events.AddRange(await ListFilteredEventsAsync(item.Id, start, cancellationToken));
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             CrashLog.Write($"activity events: {ex.Message}");
         }
@@ -58,7 +58,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         {
             events.AddRange(await ListSheetFallbackActivityAsync(item, start, end, cancellationToken));
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             CrashLog.Write($"activity fallback: {ex.Message}");
         }

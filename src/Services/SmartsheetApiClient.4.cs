@@ -19,15 +19,15 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
     {
         var raw = new List<ActivityEntry>();
 
-        // pageSize=500 so rows aren't silently truncated on large sheets.
+        // No page or pageSize is given, so the service returns every row of a large sheet.
         using var response = await SendAsync(
             HttpMethod.Get,
-            $"sheets/{item.Id}?include=discussions,attachments,ownerInfo,source&pageSize=500",
+            $"sheets/{item.Id}?include=discussions,attachments,ownerInfo,source",
             cancellationToken);
         var json = await response.Content.ReadAsStringAsync(cancellationToken);
-        // A failed response returns an empty list rather than throwing, so the caller cannot tell
-        // "no activity" apart from "request failed".
-        if (!response.IsSuccessStatusCode) return raw;
+        // A failed response throws, so the caller can tell "no activity" apart from "request
+        // failed".
+        EnsureSuccess(response, json);
 
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;

@@ -135,12 +135,14 @@ public static class SmartsheetSidebarFormsLoader
                 // The scrape runs up to 5 times, 700 ms apart, because the forms panel fills in
                 // after it opens. The loop stops at the first attempt that finds any form. Every
                 // attempt passes all targets, not just the current sheet, so a form can be matched
-                // to any sheet by its name prefix.
+                // to any sheet by its name prefix. The current sheet goes first, because the
+                // script links panel rows and form links without a name prefix to the first sheet.
+                var ordered = targets.OrderBy(t => t.Id != sheet.Id).ToList();
                 for (var attempt = 0; attempt < 5; attempt++)
                 {
-                    var raw = await RunDomScrapeAsync(browser.CoreWebView2, targets, cancellationToken);
+                    var raw = await RunDomScrapeAsync(browser.CoreWebView2, ordered, cancellationToken);
                     CrashLog.Write($"Sidebar forms sheet '{sheet.Name}' #{attempt + 1} :: {Trim(raw)}");
-                    var parsed = ParseScrape(raw, targets);
+                    var parsed = ParseScrape(raw, ordered);
                     foreach (var f in parsed)
                         found.Add(f);
                     if (parsed.Count > 0)

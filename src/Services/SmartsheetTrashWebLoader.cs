@@ -90,16 +90,16 @@ public static class SmartsheetTrashWebLoader
 
             if (found.IsEmpty)
             {
-                var fallback = await browser.CoreWebView2.ExecuteScriptAsync("""
-(async () => {
+                // ExecuteScriptAsync does not await a promise, so the fetch runs through
+                // RunAsyncScriptAsync, which polls the text back from its global.
+                var fallback = await RunAsyncScriptAsync(browser.CoreWebView2, """
   const u = '/b/home?formName=ajax&formAction=fa_loadDeletedContainers&ss_v=534.0.0';
   const r = await fetch(u, {
     credentials: 'include',
     headers: { 'Accept': 'application/json, */*', 'X-Requested-With': 'XMLHttpRequest' }
   });
-  return await r.text();
-})()
-""");
+  window.__seUndelete = await r.text();
+""", cancellationToken);
                 MergeAjaxScriptResult(fallback, found);
             }
 
@@ -169,7 +169,7 @@ public static class SmartsheetTrashWebLoader
             SmartsheetCookieStore.Restore(browser.CoreWebView2);
 
             // The filter is needed for WebResourceRequested to fire, and here it is used only for
-            // logging. It is not removed in the finally block.
+            // logging. It is removed again in the finally block.
             browser.CoreWebView2.AddWebResourceRequestedFilter(
                 "https://app.smartsheet.com/*",
                 CoreWebView2WebResourceContext.All);
@@ -231,6 +231,9 @@ public static class SmartsheetTrashWebLoader
             finally
             {
                 browser.CoreWebView2.WebResourceRequested -= OnWebResourceRequested;
+                browser.CoreWebView2.RemoveWebResourceRequestedFilter(
+                    "https://app.smartsheet.com/*",
+                    CoreWebView2WebResourceContext.All);
             }
         }
         catch (Exception ex)
@@ -968,6 +971,8 @@ public static class SmartsheetTrashWebLoader
         if (t.Contains("REPORT") || t == "3") return "Report";
         if (t.Contains("SIGHT") || t.Contains("DASH") || t == "8" || t == "12") return "Dashboard";
         if (t.Contains("WORKSPACE")) return "Workspace";
+        if (t.Contains("FOLDER")) return "Folder";
+        if (t.Contains("TEMPLATE")) return "Template";
         return "Sheet";
     }
 

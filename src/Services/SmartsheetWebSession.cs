@@ -88,7 +88,8 @@ public static class SmartsheetWebSession
         var escaped = email.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal);
         // The MutationObserver reruns the fill-and-click on each DOM change, because the two-step
         // login renders the password step later. It stops after 20 seconds so it does not click
-        // buttons forever.
+        // buttons forever. Continue or Next is clicked for the email step only where an email
+        // field is on the page.
         return $$"""
 (() => {
   const email = "{{escaped}}";
@@ -111,7 +112,7 @@ public static class SmartsheetWebSession
     if (input) setValue(input, email);
     return clickNamed(/sign in with email and password/i)
       || clickNamed(/sign in with email/i)
-      || clickNamed(/^(continue|next)$/i);
+      || (!!input && clickNamed(/^(continue|next)$/i));
   };
   const submitPassword = () => {
     const pw = document.querySelector('input[type="password"]');
@@ -360,6 +361,8 @@ public static class SmartsheetWebSession
             var env = await SharedWebViewEnvironment.GetAsync();
             await (host?.Dispatcher ?? Application.Current.Dispatcher).InvokeAsync(() =>
             {
+                // A keeper left from an attempt whose initialisation failed is released first.
+                DisposeKeeper();
                 _keeperBrowser = new WebView2
                 {
                     Width = 1280,

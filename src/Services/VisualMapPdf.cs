@@ -103,8 +103,9 @@ namespace SheetExplorer.Services
             content.Append("q ").Append(F(imageWidth)).Append(" 0 0 ").Append(F(imageHeight))
                    .Append(' ').Append(F(36)).Append(' ').Append(F(36)).Append(" cm /Im0 Do Q\n");
 
-            // Content is ASCII; non-ASCII title or owner characters become '?'.
-            var contentBytes = Encoding.ASCII.GetBytes(content.ToString());
+            // Content is Latin-1, read through the fonts' WinAnsiEncoding, so the owners' middle-dot
+            // separator prints; characters outside Latin-1 become '?'.
+            var contentBytes = Encoding.Latin1.GetBytes(content.ToString());
             using var output = new MemoryStream();
             void Write(string text) => output.Write(Encoding.ASCII.GetBytes(text));
             Write("%PDF-1.4\n");
@@ -114,8 +115,8 @@ namespace SheetExplorer.Services
             offsets[1] = output.Position; Write("1 0 obj<< /Type /Catalog /Pages 2 0 R >>endobj\n");
             offsets[2] = output.Position; Write("2 0 obj<< /Type /Pages /Kids [3 0 R] /Count 1 >>endobj\n");
             offsets[3] = output.Position; Write($"3 0 obj<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {F(pageWidth)} {F(pageHeight)}] /Resources << /Font << /F1 4 0 R /F2 5 0 R >> /XObject << /Im0 6 0 R >> >> /Contents 7 0 R >>endobj\n");
-            offsets[4] = output.Position; Write("4 0 obj<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>endobj\n");
-            offsets[5] = output.Position; Write("5 0 obj<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>endobj\n");
+            offsets[4] = output.Position; Write("4 0 obj<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>endobj\n");
+            offsets[5] = output.Position; Write("5 0 obj<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>endobj\n");
             // DCTDecode lets the JPEG bytes be embedded unchanged; Width/Height must match the
             // encoded bitmap.
             offsets[6] = output.Position; Write($"6 0 obj<< /Type /XObject /Subtype /Image /Width {width} /Height {height} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {jpeg.Length} >>stream\n");

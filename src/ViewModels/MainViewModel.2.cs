@@ -594,12 +594,11 @@ public partial class MainViewModel : ObservableObject
                 if (!sheet.IsOwnerAccess)
                     continue;
                 LoadingMessage = $"Moving “{sheet.Name}” to trash…";
-                // The item is recorded in the local trash and merged into the list before the API
-                // call, so it shows in Deleted Items at once; if the call throws, the local entry
-                // stays.
+                await _api.DeleteItemAsync(sheet);
+                // The item is recorded in the local trash and merged into the list only once the
+                // API call has deleted it, so a failed call leaves no local entry.
                 TrashStore.Add(sheet);
                 MergeLocalTrashIntoList();
-                await _api.DeleteItemAsync(sheet);
                 _allSheets.RemoveAll(s => s.Id == sheet.Id);
                 deleted++;
             }

@@ -198,13 +198,6 @@ namespace SheetExplorer.ViewModels
                     .Where(IsInSelectedWorkspace)
                     .ToList();
 
-                // Snapshot each item into local Deleted Items before Smartsheet removes it.
-                foreach (var sheet in members.Where(s => s.CanDelete))
-                    TrashStore.Add(sheet);
-                // The snapshot is taken before the remote delete, so the items stay listed even if
-                // the service removes them from the workspace first.
-                MergeLocalTrashIntoList();
-
                 try
                 {
                     await _api.DeleteWorkspaceAsync(workspace.Id);
@@ -217,6 +210,7 @@ namespace SheetExplorer.ViewModels
                         try
                         {
                             await _api.DeleteItemAsync(sheet);
+                            TrashStore.Add(sheet);
                         }
                         catch (Exception childEx)
                         {
@@ -225,6 +219,13 @@ namespace SheetExplorer.ViewModels
                     }
                     await _api.DeleteWorkspaceAsync(workspace.Id);
                 }
+
+                // Snapshot each item into local Deleted Items once Smartsheet has removed the
+                // workspace (a child deleted on its own above is recorded at once), so an item
+                // that was never deleted gets no local entry.
+                foreach (var sheet in members.Where(s => s.CanDelete))
+                    TrashStore.Add(sheet);
+                MergeLocalTrashIntoList();
 
                 foreach (var item in members)
                     _allSheets.RemoveAll(s => s.Id == item.Id);
@@ -460,8 +461,8 @@ namespace SheetExplorer.ViewModels
                 return;
 
             // The flag is set before the fire-and-forget call, so a second call made before the
-            // task runs does not start another prefetch. It is reset on failure, which allows a
-            // retry.
+            // task runs does not start another prefetch. It is reset when the run ends without a
+            // prefetched list, which allows a retry.
             _trashPrefetchStarted = true;
             _ = PrefetchTrashQuietAsync();
         }
@@ -472,6 +473,9 @@ namespace SheetExplorer.ViewModels
             {
                 _trashPrefetchStarted = true;
                 await RefreshTrashAsync(showOverlay: false, applyFiltersIfTrashView: true);
+                // A refresh that kept the previous list, or logged its own error, leaves
+                // _trashPrefetched false; the next call may then try again.
+                _trashPrefetchStarted = false;
             }
             catch (OperationCanceledException)
             {

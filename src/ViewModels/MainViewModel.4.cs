@@ -315,6 +315,9 @@ public partial class MainViewModel : ObservableObject
             {
                 CrashLog.Write($"Workspace list for filters: {exWorkspaces.Message}");
             }
+            // A newer load may have cancelled this one during the workspace fetch; it then exits
+            // before the sheet list is replaced.
+            token.ThrowIfCancellationRequested();
 
             _allSheets.Clear();
             // Items held in the local trash list are hidden, and the rest are sorted by name
@@ -359,9 +362,12 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
+            // A load superseded by a newer one leaves IsLoading and the visual map hold to that
+            // load.
+            var superseded = _loadCts?.Token != token;
             // While the visual map hold is active, the loading overlay stays up until
             // FinishLoadInBackgroundAsync releases it.
-            if (!quiet && !_holdLoadingForVisualMap)
+            if (!quiet && !_holdLoadingForVisualMap && !superseded)
             {
                 IsLoading = false;
             }
@@ -372,7 +378,7 @@ public partial class MainViewModel : ObservableObject
                 // fire-and-forget, so its exceptions are handled inside it.
                 _ = FinishLoadInBackgroundAsync(sheets, token, prefetchTrash);
             }
-            else if (_holdLoadingForVisualMap)
+            else if (_holdLoadingForVisualMap && !superseded)
             {
                 SetVisualMapHold(false);
                 IsLoading = false;
@@ -444,7 +450,8 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            if (heldVisual)
+            // A newer load that superseded this one holds the map itself, so it is left held.
+            if (heldVisual && _loadCts?.Token == cancellationToken)
             {
                 SetVisualMapHold(false);
                 IsLoading = false;

@@ -119,8 +119,9 @@ public partial class MainViewModel : ObservableObject
     {
         using var gate = new SemaphoreSlim(4);
         var done = 0;
-        // Only sheets are enriched, while progress counts against the full list passed in.
-        await Task.WhenAll(sheets.Where(s => s.IsSheet).Select(async item =>
+        // Only sheets are enriched, and progress counts against them.
+        var targets = sheets.Where(s => s.IsSheet).ToList();
+        await Task.WhenAll(targets.Select(async item =>
         {
             await gate.WaitAsync(cancellationToken);
             try
@@ -131,8 +132,8 @@ public partial class MainViewModel : ObservableObject
             {
                 gate.Release();
                 var n = Interlocked.Increment(ref done);
-                if (n % 5 == 0 || n == sheets.Count)
-                    progress?.Report($"Loading view details ({n} of {sheets.Count})…");
+                if (n % 5 == 0 || n == targets.Count)
+                    progress?.Report($"Loading view details ({n} of {targets.Count})…");
             }
         }));
     }

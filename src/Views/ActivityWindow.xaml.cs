@@ -210,8 +210,18 @@ public partial class ActivityWindow : Window
                 var details = string.Join(" | ", entry.Details).Replace('"', '\'');
                 sb.AppendLine($"\"{entry.Timestamp.ToLocalTime():yyyy-MM-dd}\",\"{entry.TimeText}\",\"{entry.DisplayTitle}\",\"{entry.Collaborator}\",\"{details}\"");
             }
-        // Encoding.UTF8 writes a byte-order mark, which lets Excel detect UTF-8 in the CSV.
-        File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+        try
+        {
+            // Encoding.UTF8 writes a byte-order mark, which lets Excel detect UTF-8 in the CSV.
+            File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+        }
+        catch (Exception ex)
+        {
+            CrashLog.Write(ex);
+            MessageBox.Show(this, ex.Message, "Download activity log", MessageBoxButton.OK, MessageBoxImage.Warning);
+            StatusText.Text = "Could not download the activity log.";
+            return;
+        }
         StatusText.Text = "Activity log downloaded.";
     }
 

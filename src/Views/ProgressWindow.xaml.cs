@@ -6,7 +6,8 @@ namespace SheetExplorer.Views;
 public partial class ProgressWindow : Window
 {
     /// <summary>
-    /// Cancelled by the Cancel button or by closing the window; callers observe it through Token.
+    /// Cancelled by the Cancel button or by the user closing the window; callers observe it
+    /// through Token.
     /// </summary>
     private readonly CancellationTokenSource _cts = new();
     private bool _finished;
@@ -39,8 +40,9 @@ public partial class ProgressWindow : Window
 
     private void Window_OnClosing(object? sender, CancelEventArgs e)
     {
-        // Any close, including the title-bar button or Escape, counts as a cancel request.
-        RequestCancel();
+        // Any close by the user, including the title-bar button or Escape, counts as a cancel
+        // request; the close made by Complete does not.
+        if (!_finished) RequestCancel();
         _finished = true;
     }
 

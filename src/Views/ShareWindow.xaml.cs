@@ -150,6 +150,9 @@ public partial class ShareWindow : Window
         catch (Exception ex)
         {
             CrashLog.Write(ex);
+            // Rows of the previous target are dropped, so no share id is sent against this one.
+            _suppressAccessSave = true;
+            Shares.Clear();
             PeopleCountText.Text = string.Empty;
             MessageBox.Show(this, ex.Message, "Share access", MessageBoxButton.OK, MessageBoxImage.Warning);
         }

@@ -140,6 +140,8 @@ public partial class VisualMapView : UserControl
                 EndPan();
             else
                 EndDrag(_moved);
+            if (_needsRebuild)
+                QueueRebuild();
         };
     }
 
@@ -218,9 +220,9 @@ public partial class VisualMapView : UserControl
     private void Groups_OnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) => QueueRebuild();
 
     /// <summary>
-    /// Rebuilds are coalesced into a single dispatcher callback. They are refused during a drag,
+    /// Rebuilds are coalesced into a single dispatcher callback. They are put off during a drag,
     /// pan or band selection, because Rebuild clears _nodes and the element references those
-    /// gestures hold would go stale.
+    /// gestures hold would go stale; the gesture's end (LostMouseCapture) queues them again.
     /// </summary>
     private void QueueRebuild()
     {
@@ -231,7 +233,12 @@ public partial class VisualMapView : UserControl
             _needsRebuild = true;
             return;
         }
-        if (_rebuildQueued || _dragNode is not null || _panning || _rubberbanding)
+        if (_dragNode is not null || _panning || _rubberbanding)
+        {
+            _needsRebuild = true;
+            return;
+        }
+        if (_rebuildQueued)
             return;
         _rebuildQueued = true;
         Dispatcher.BeginInvoke(() =>

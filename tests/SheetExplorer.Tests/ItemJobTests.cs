@@ -175,12 +175,13 @@ public class ItemJobTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Contains(log, e => e.Action == "Comments" && e.Details.Contains("Kick-off at ten"));
         Assert.Contains(log, e => e.Action == "Sheet Creation & Location");
         Assert.All(log, e => Assert.Contains(e.Action, ActivityActions.All));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => api.ListSheetActivityAsync(sheet, cancellationToken: new CancellationToken(true)));
     }
 
     [Fact]
-    public async Task The_event_feed_is_read_past_its_first_page()
+    public async Task Activity_is_read_past_the_first_page_of_events_and_of_rows()
     {
-        var sheet = standIn.Store.AddSheet("Many rows");
+        var sheet = standIn.Store.AddSheet("Many rows", rows: Enumerable.Range(1, 501).Select(i => new object?[] { $"Row {i}" }));
         for (var i = 1; i <= 1001; i++)
             standIn.Store.AddEvent("ROW", "CREATE", 9_000 + i, details: new Dictionary<string, object?> { ["sheetId"] = sheet.Id, ["rowNumber"] = i });
         var api = await standIn.ClientAsync();
@@ -190,5 +191,7 @@ public class ItemJobTests(StandIn standIn) : IClassFixture<StandIn>
         var rows = log.Where(e => e.Action == "Row Changes").SelectMany(e => e.Details).ToList();
         Assert.Contains("Row Number: 1", rows);
         Assert.Contains("Row Number: 1001", rows);
+        var fromRows = await api.GetActivityAsync(Listed(sheet), DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), CancellationToken.None);
+        Assert.Contains(fromRows, e => e.Details.Contains("Row 501 inserted"));
     }
 }
