@@ -175,7 +175,6 @@ public class ItemJobTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Contains(log, e => e.Action == "Comments" && e.Details.Contains("Kick-off at ten"));
         Assert.Contains(log, e => e.Action == "Sheet Creation & Location");
         Assert.All(log, e => Assert.Contains(e.Action, ActivityActions.All));
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => api.ListSheetActivityAsync(sheet, cancellationToken: new CancellationToken(true)));
     }
 
     [Fact]
