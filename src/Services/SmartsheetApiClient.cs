@@ -9,8 +9,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using StjDocument = System.Text.Json.JsonDocument;
-using StjElement = System.Text.Json.JsonElement;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -66,7 +64,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         long errorCode = 0;
         try
         {
-            using StjDocument doc = StjDocument.Parse(body);
+            using JsonDocument doc = JsonDocument.Parse(body);
             if (doc.RootElement.ValueKind == JsonValueKind.Object)
             {
                 message = ReadString(doc.RootElement, "message");
@@ -100,17 +98,17 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
     }
 
     /// <summary>The string value of a property; null when it is missing, null or not a string.</summary>
-    private static string? ReadString(StjElement el, string name) =>
+    private static string? ReadString(JsonElement el, string name) =>
         el.ValueKind == JsonValueKind.Object
-        && el.TryGetProperty(name, out StjElement v)
+        && el.TryGetProperty(name, out JsonElement v)
         && v.ValueKind == JsonValueKind.String
             ? v.GetString()
             : null;
 
     /// <summary>A number, or a string holding one; 0 when missing or unreadable.</summary>
-    private static long ReadLong(StjElement el, string name)
+    private static long ReadLong(JsonElement el, string name)
     {
-        if (el.ValueKind != JsonValueKind.Object || !el.TryGetProperty(name, out StjElement v))
+        if (el.ValueKind != JsonValueKind.Object || !el.TryGetProperty(name, out JsonElement v))
         {
             return 0;
         }
@@ -127,9 +125,9 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
     /// An ISO-8601 string, or epoch time as a number (above 1e10 it is taken as milliseconds);
     /// null otherwise.
     /// </summary>
-    private static DateTimeOffset? TryReadDate(StjElement el, string name)
+    private static DateTimeOffset? TryReadDate(JsonElement el, string name)
     {
-        if (el.ValueKind != JsonValueKind.Object || !el.TryGetProperty(name, out StjElement v))
+        if (el.ValueKind != JsonValueKind.Object || !el.TryGetProperty(name, out JsonElement v))
         {
             return null;
         }
@@ -156,7 +154,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         TrimLog(Regex.Replace(body ?? string.Empty, @"\s+", " ").Trim());
 
     /// <summary>The list under "data", or the root when it is itself the list.</summary>
-    private static bool TryGetDataArray(StjElement root, out StjElement data)
+    private static bool TryGetDataArray(JsonElement root, out JsonElement data)
     {
         if (root.ValueKind == JsonValueKind.Object
             && root.TryGetProperty("data", out data)
@@ -188,9 +186,9 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
     /// <summary>The new item from a create, import or copy answer ("result", else the root).</summary>
     private static SheetItem ParseCreatedItem(string body, string itemType)
     {
-        using StjDocument doc = StjDocument.Parse(body);
-        StjElement root = doc.RootElement;
-        StjElement target = root.TryGetProperty("result", out StjElement result) && result.ValueKind == JsonValueKind.Object ? result : root;
+        using JsonDocument doc = JsonDocument.Parse(body);
+        JsonElement root = doc.RootElement;
+        JsonElement target = root.TryGetProperty("result", out JsonElement result) && result.ValueKind == JsonValueKind.Object ? result : root;
         long id = ReadLong(target, "id");
         if (id == 0)
         {
@@ -233,7 +231,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
     /// a view-like word. A matching key with a Table value does not stop the search; its siblings
     /// and nested values are still checked.
     /// </summary>
-    private static string? FindViewHintInJson(StjElement element)
+    private static string? FindViewHintInJson(JsonElement element)
     {
         switch (element.ValueKind)
         {
@@ -585,15 +583,15 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
                 break;
             }
 
-            using StjDocument document = StjDocument.Parse(body);
-            if (!document.RootElement.TryGetProperty("rows", out StjElement rows)
+            using JsonDocument document = JsonDocument.Parse(body);
+            if (!document.RootElement.TryGetProperty("rows", out JsonElement rows)
                 || rows.ValueKind != JsonValueKind.Array)
             {
                 break;
             }
 
             int count = 0;
-            foreach (StjElement row in rows.EnumerateArray())
+            foreach (JsonElement row in rows.EnumerateArray())
             {
                 count++;
                 long id = ReadLong(row, "id");
@@ -690,9 +688,9 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         long discussionId = 0;
         try
         {
-            using StjDocument doc = StjDocument.Parse(responseBody);
+            using JsonDocument doc = JsonDocument.Parse(responseBody);
             // The id may sit under "result" or at the root.
-            StjElement root = doc.RootElement.TryGetProperty("result", out StjElement r) ? r : doc.RootElement;
+            JsonElement root = doc.RootElement.TryGetProperty("result", out JsonElement r) ? r : doc.RootElement;
             discussionId = ReadLong(root, "id");
         }
         catch
@@ -729,15 +727,15 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
                 $"workspaces?pageSize=100&page={page}", cancellationToken);
             string body = await response.Content.ReadAsStringAsync(cancellationToken);
             EnsureSuccess(response, body);
-            using StjDocument doc = StjDocument.Parse(body);
-            if (!doc.RootElement.TryGetProperty("data", out StjElement data) || data.ValueKind != JsonValueKind.Array)
+            using JsonDocument doc = JsonDocument.Parse(body);
+            if (!doc.RootElement.TryGetProperty("data", out JsonElement data) || data.ValueKind != JsonValueKind.Array)
             {
                 break;
             }
 
-            foreach (StjElement w in data.EnumerateArray())
+            foreach (JsonElement w in data.EnumerateArray())
             {
-                if (!w.TryGetProperty("id", out StjElement idEl) || !w.TryGetProperty("name", out StjElement nameEl))
+                if (!w.TryGetProperty("id", out JsonElement idEl) || !w.TryGetProperty("name", out JsonElement nameEl))
                 {
                     continue;
                 }
@@ -748,19 +746,19 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
                     continue;
                 }
 
-                string access = w.TryGetProperty("accessLevel", out StjElement al) ? al.GetString() ?? string.Empty : string.Empty;
+                string access = w.TryGetProperty("accessLevel", out JsonElement al) ? al.GetString() ?? string.Empty : string.Empty;
                 list.Add(new WorkspaceInfo
                 {
                     Id = idEl.GetInt64(),
                     Name = name,
                     AccessLevel = access,
-                    Permalink = w.TryGetProperty("permalink", out StjElement p) ? p.GetString() : null
+                    Permalink = w.TryGetProperty("permalink", out JsonElement p) ? p.GetString() : null
                 });
             }
 
             // Without totalPages the current page counts as the last. An empty page also stops the
             // loop.
-            int totalPages = doc.RootElement.TryGetProperty("totalPages", out StjElement tp) ? tp.GetInt32() : page;
+            int totalPages = doc.RootElement.TryGetProperty("totalPages", out JsonElement tp) ? tp.GetInt32() : page;
             if (page >= totalPages || data.GetArrayLength() == 0)
             {
                 break;
@@ -780,10 +778,10 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         using HttpResponseMessage response = await SendAsync(HttpMethod.Post, "workspaces", cancellationToken, content);
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         EnsureSuccess(response, body);
-        using StjDocument doc = StjDocument.Parse(body);
-        StjElement root = doc.RootElement;
+        using JsonDocument doc = JsonDocument.Parse(body);
+        JsonElement root = doc.RootElement;
         // Uses the "result" object when present, otherwise the root.
-        StjElement target = root.TryGetProperty("result", out StjElement result) && result.ValueKind == JsonValueKind.Object ? result : root;
+        JsonElement target = root.TryGetProperty("result", out JsonElement result) && result.ValueKind == JsonValueKind.Object ? result : root;
         long id = ReadLong(target, "id");
         if (id == 0)
         {
@@ -805,13 +803,13 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         using HttpResponseMessage response = await SendAsync(HttpMethod.Get, target + "/shares?includeAll=true", cancellationToken);
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         EnsureSuccess(response, body);
-        using StjDocument doc = StjDocument.Parse(body);
-        StjElement root = doc.RootElement;
+        using JsonDocument doc = JsonDocument.Parse(body);
+        JsonElement root = doc.RootElement;
         // The share array is looked for under "data", then "result", then the root itself;
         // anything else yields an empty list.
-        StjElement data = root.TryGetProperty("data", out StjElement arr) && arr.ValueKind == JsonValueKind.Array
+        JsonElement data = root.TryGetProperty("data", out JsonElement arr) && arr.ValueKind == JsonValueKind.Array
             ? arr
-            : root.TryGetProperty("result", out StjElement result) && result.ValueKind == JsonValueKind.Array
+            : root.TryGetProperty("result", out JsonElement result) && result.ValueKind == JsonValueKind.Array
                 ? result
                 : root;
         if (data.ValueKind != JsonValueKind.Array)
@@ -820,7 +818,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         }
 
         var list = new List<ShareInfo>();
-        foreach (StjElement e in data.EnumerateArray())
+        foreach (JsonElement e in data.EnumerateArray())
         {
             // A missing access level is treated as VIEWER, so only an explicit OWNER sets IsOwner.
             string access = ReadString(e, "accessLevel") ?? "VIEWER";
@@ -899,7 +897,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
                 continue;
             }
 
-            using StjDocument doc = StjDocument.Parse(body);
+            using JsonDocument doc = JsonDocument.Parse(body);
             CollectPlaces(doc.RootElement, workspace.Id, workspace.Name, places);
         }
 
@@ -921,25 +919,25 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
 
     /// <summary>Walks a workspace tree, recording where each sheet, report and dashboard sits.</summary>
     private static void CollectPlaces(
-        StjElement container,
+        JsonElement container,
         long workspaceId,
         string location,
         Dictionary<(string, long), (long, string)> places)
     {
         foreach ((string key, string type) in new[] { ("sheets", ItemTypes.Sheet), ("reports", ItemTypes.Report), ("sights", ItemTypes.Dashboard) })
         {
-            if (container.TryGetProperty(key, out StjElement list) && list.ValueKind == JsonValueKind.Array)
+            if (container.TryGetProperty(key, out JsonElement list) && list.ValueKind == JsonValueKind.Array)
             {
-                foreach (StjElement item in list.EnumerateArray())
+                foreach (JsonElement item in list.EnumerateArray())
                 {
                     places[(type, ReadLong(item, "id"))] = (workspaceId, location);
                 }
             }
         }
 
-        if (container.TryGetProperty("folders", out StjElement folders) && folders.ValueKind == JsonValueKind.Array)
+        if (container.TryGetProperty("folders", out JsonElement folders) && folders.ValueKind == JsonValueKind.Array)
         {
-            foreach (StjElement folder in folders.EnumerateArray())
+            foreach (JsonElement folder in folders.EnumerateArray())
             {
                 CollectPlaces(folder, workspaceId, $"{location} / {ReadString(folder, "name")}", places);
             }
@@ -1025,13 +1023,13 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
             }
 
             EnsureSuccess(response, body);
-            using StjDocument doc = StjDocument.Parse(body);
-            StjElement level = doc.RootElement;
+            using JsonDocument doc = JsonDocument.Parse(body);
+            JsonElement level = doc.RootElement;
             var names = new List<string>();
             while (ReadString(level, "name") is { } name)
             {
                 names.Add(name);
-                if (!level.TryGetProperty("folders", out StjElement folders)
+                if (!level.TryGetProperty("folders", out JsonElement folders)
                     || folders.ValueKind != JsonValueKind.Array
                     || folders.GetArrayLength() == 0)
                 {
@@ -1067,7 +1065,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
                 return;
             }
 
-            using StjDocument doc = StjDocument.Parse(body);
+            using JsonDocument doc = JsonDocument.Parse(body);
             if (FindViewHintInJson(doc.RootElement) is { } view)
             {
                 item.DefaultView = view;
@@ -1102,9 +1100,9 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
             return false;
         }
 
-        using StjDocument doc = StjDocument.Parse(body);
+        using JsonDocument doc = JsonDocument.Parse(body);
         return ReadLong(doc.RootElement, "totalCount") > 0
-               || (TryGetDataArray(doc.RootElement, out StjElement data) && data.GetArrayLength() > 0);
+               || (TryGetDataArray(doc.RootElement, out JsonElement data) && data.GetArrayLength() > 0);
     }
 
     /// <summary>The sheet's forms; empty when the service does not list them.</summary>
@@ -1178,10 +1176,10 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         using HttpResponseMessage response = await SendAsync(HttpMethod.Get, GetItemPath(item) + "/publish", cancellationToken);
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         EnsureSuccess(response, body);
-        using StjDocument doc = StjDocument.Parse(body);
-        StjElement root = doc.RootElement;
+        using JsonDocument doc = JsonDocument.Parse(body);
+        JsonElement root = doc.RootElement;
         bool? Flag(string name) =>
-            root.TryGetProperty(name, out StjElement v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : null;
+            root.TryGetProperty(name, out JsonElement v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : null;
         bool ToAll(string name) => string.Equals(ReadString(root, name) ?? "ALL", "ALL", StringComparison.OrdinalIgnoreCase);
 
         bool? full = Flag("readOnlyFullEnabled");
@@ -1355,11 +1353,11 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         using HttpResponseMessage response = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}", cancellationToken);
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         EnsureSuccess(response, body);
-        using StjDocument doc = StjDocument.Parse(body);
+        using JsonDocument doc = JsonDocument.Parse(body);
         var rowNumbers = new Dictionary<long, long>();
-        if (doc.RootElement.TryGetProperty("rows", out StjElement rows) && rows.ValueKind == JsonValueKind.Array)
+        if (doc.RootElement.TryGetProperty("rows", out JsonElement rows) && rows.ValueKind == JsonValueKind.Array)
         {
-            foreach (StjElement row in rows.EnumerateArray())
+            foreach (JsonElement row in rows.EnumerateArray())
             {
                 rowNumbers[ReadLong(row, "id")] = ReadLong(row, "rowNumber");
             }
@@ -1369,13 +1367,13 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
         using HttpResponseMessage listed = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}/attachments?includeAll=true", cancellationToken);
         string listedBody = await listed.Content.ReadAsStringAsync(cancellationToken);
         EnsureSuccess(listed, listedBody);
-        using StjDocument listedDoc = StjDocument.Parse(listedBody);
-        if (!TryGetDataArray(listedDoc.RootElement, out StjElement attachments))
+        using JsonDocument listedDoc = JsonDocument.Parse(listedBody);
+        if (!TryGetDataArray(listedDoc.RootElement, out JsonElement attachments))
         {
             return;
         }
 
-        foreach (StjElement attachment in attachments.EnumerateArray())
+        foreach (JsonElement attachment in attachments.EnumerateArray())
         {
             if (!string.Equals(ReadString(attachment, "attachmentType") ?? "FILE", "FILE", StringComparison.OrdinalIgnoreCase))
             {
@@ -1389,7 +1387,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
             using HttpResponseMessage detail = await SendAsync(HttpMethod.Get, $"sheets/{sheetId}/attachments/{ReadLong(attachment, "id")}", cancellationToken);
             string detailBody = await detail.Content.ReadAsStringAsync(cancellationToken);
             EnsureSuccess(detail, detailBody);
-            using StjDocument detailDoc = StjDocument.Parse(detailBody);
+            using JsonDocument detailDoc = JsonDocument.Parse(detailBody);
             if (ReadString(detailDoc.RootElement, "url") is not { } url)
             {
                 CrashLog.Write($"Backup: no download link for attachment {ReadLong(attachment, "id")}");
