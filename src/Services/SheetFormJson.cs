@@ -335,7 +335,7 @@ internal static class SheetFormJson
     private static List<SheetFormInfo> Dedup(List<SheetFormInfo> forms)
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var outList = new List<SheetFormInfo>();
+        var unique = new List<SheetFormInfo>();
         foreach (var f in forms)
         {
             // Entries with a non-zero id collapse by id alone. Entries with id 0 collapse by
@@ -343,8 +343,8 @@ internal static class SheetFormJson
             var key = f.Id != 0 ? $"id:{f.Id}" : $"name:{f.LinkedSheetId}|{f.Name}";
             if (!seen.Add(key))
                 continue;
-            outList.Add(f);
+            unique.Add(f);
         }
-        return outList;
+        return unique;
     }
 }

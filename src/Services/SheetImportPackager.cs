@@ -82,8 +82,6 @@ public static class SheetImportPackager
         return EnumerateExcelFiles(folderPath).Select(FromExcel).ToList();
     }
 
-    // ── Preview ──────────────────────────────────────────────
-
     private static ImportPreviewGroup PreviewExcel(string excelPath)
     {
         var dir = Path.GetDirectoryName(excelPath) ?? "";
@@ -102,13 +100,13 @@ public static class SheetImportPackager
     {
         // Relative paths are taken from the folder's parent, so they start with the selected
         // folder's own name.
-        var import = Path.GetDirectoryName(folderPath) ?? folderPath;
+        var relativeRoot = Path.GetDirectoryName(folderPath) ?? folderPath;
         return new ImportPreviewGroup
         {
             Kind = ImportPreviewKind.Folder,
             Title = Path.GetFileName(folderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)),
             Sheets = EnumerateExcelFiles(folderPath)
-                .Select(excel => PreviewSheetFromDisk(excel, Relativize(import, excel), Path.GetDirectoryName(excel) ?? folderPath))
+                .Select(excel => PreviewSheetFromDisk(excel, Relativize(relativeRoot, excel), Path.GetDirectoryName(excel) ?? folderPath))
                 .ToList(),
         };
     }
@@ -291,8 +289,6 @@ public static class SheetImportPackager
             FileName = fileName,
         };
     }
-
-    // ── Helpers ──────────────────────────────────────────────
 
     private static IEnumerable<string> EnumerateExcelFiles(string folderPath)
     {

@@ -161,15 +161,13 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
                     if (!TryMapEvent(el, out var mapped) || mapped is null)
                         continue;
 
-                    var m = mapped;
-
-                    if (m.Timestamp < since)
+                    if (mapped.Timestamp < since)
                         continue;
 
                     if (!MatchesSheetScope(el, sheetId))
                         continue;
 
-                    list.Add(m);
+                    list.Add(mapped);
                 }
             }
 

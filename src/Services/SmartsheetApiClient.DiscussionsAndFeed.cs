@@ -20,13 +20,13 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
 			// The body is read before the status check, but it is discarded on an error status.
 			if (!response.IsSuccessStatusCode) return;
 			using var doc = JsonDocument.Parse(json);
-			var root0 = doc.RootElement;
+			var root = doc.RootElement;
 			// Accepts either an object wrapping the array in data or a bare array at the root.
-			var data = root0.TryGetProperty("data", out var d) ? d : root0;
+			var data = root.TryGetProperty("data", out var d) ? d : root;
 			if (data.ValueKind != JsonValueKind.Array) return;
 			foreach (var at in data.EnumerateArray()) AddOneAttachment(at, start, end, list);
 		}
-		catch (Exception inner) { CrashLog.Write("activity attachments: " + inner.Message); }
+		catch (Exception ex) { CrashLog.Write("activity attachments: " + ex.Message); }
 	}
 
 	private async Task AddCommentsOnDateAsync(long sheetId, DateTimeOffset start, DateTimeOffset end,
@@ -40,13 +40,13 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
 			var json = await response.Content.ReadAsStringAsync(cancellationToken);
 			if (!response.IsSuccessStatusCode) return;
 			using var doc = JsonDocument.Parse(json);
-			var root0 = doc.RootElement;
-			var data = root0.TryGetProperty("data", out var d) ? d : root0;
+			var root = doc.RootElement;
+			var data = root.TryGetProperty("data", out var d) ? d : root;
 			if (data.ValueKind != JsonValueKind.Array) return;
 			foreach (var disc in data.EnumerateArray())
 				AddCommentsFromDiscussion(disc, start, end, list, rowsById, null);
 		}
-		catch (Exception inner) { CrashLog.Write("activity discussions: " + inner.Message); }
+		catch (Exception ex) { CrashLog.Write("activity discussions: " + ex.Message); }
 	}
 
 	public async Task<List<SheetDiscussionExport>> GetSheetDiscussionsAsync(long sheetId,
@@ -88,7 +88,7 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
 				if (export.Comments.Count > 0) list.Add(export);
 			}
 		}
-		catch (Exception inner) { CrashLog.Write("discussion export: " + inner.Message); }
+		catch (Exception ex) { CrashLog.Write("discussion export: " + ex.Message); }
 		return list;
 	}
 

@@ -145,24 +145,24 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
             }
         }
 
-        var discussionCount = raw.Count;
+        var countBeforeComments = raw.Count;
         await AddDiscussionCommentsAsync(item.Id, start, end, raw, rowById, cancellationToken);
 
         // Fallback: if sheet-level + row-inline discussions both missed comments,
         // scan every row's discussions / comments directly.
-        if (raw.Count == discussionCount)
+        if (raw.Count == countBeforeComments)
         {
             // Sheet-level discussions are passed a null row, and each row's discussions are passed
             // the row found by its id in rowById. An id missing from the map also yields a null
             // row.
             AddDiscussionEntries(root, start, end, raw, rowById, null);
-            if (root.TryGetProperty("rows", out var resolveRows) &&
-                resolveRows.ValueKind == JsonValueKind.Array)
-                foreach (var r in resolveRows.EnumerateArray())
+            if (root.TryGetProperty("rows", out var sheetRows) &&
+                sheetRows.ValueKind == JsonValueKind.Array)
+                foreach (var r in sheetRows.EnumerateArray())
                 {
-                    var apiId = ReadLong(r, "id");
-                    rowById.TryGetValue(apiId, out var resolve);
-                    AddDiscussionEntries(r, start, end, raw, rowById, resolve);
+                    var rowId = ReadLong(r, "id");
+                    rowById.TryGetValue(rowId, out var rowInfo);
+                    AddDiscussionEntries(r, start, end, raw, rowById, rowInfo);
                 }
         }
 

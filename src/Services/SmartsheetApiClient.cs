@@ -283,9 +283,9 @@ public sealed partial class SmartsheetApiClient : ISmartsheetApiClient
     /// </summary>
     public async Task ExportSheetToExcelAsync(long sheetId, string destinationPath, CancellationToken cancellationToken = default)
     {
-        string atoken = await _auth.GetValidAccessTokenAsync(cancellationToken);
+        string token = await _auth.GetValidAccessTokenAsync(cancellationToken);
         using var request = new HttpRequestMessage(HttpMethod.Get, $"{_settings.ApiBaseUrl.TrimEnd('/')}/sheets/{sheetId}");
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", atoken);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         // Accept is replaced, not appended, so the server returns the spreadsheet format rather
         // than JSON.
         request.Headers.Accept.Clear();

@@ -155,18 +155,18 @@ public static class SmartsheetCookieStore
                 {
                     try
                     {
-                        var wv = core.CookieManager.CreateCookie(dto.Name, dto.Value ?? string.Empty, domain, path);
-                        wv.IsHttpOnly = dto.HttpOnly;
-                        wv.IsSecure = dto.Secure;
-                        wv.SameSite = ParseSameSite(dto.SameSite);
+                        var cookie = core.CookieManager.CreateCookie(dto.Name, dto.Value ?? string.Empty, domain, path);
+                        cookie.IsHttpOnly = dto.HttpOnly;
+                        cookie.IsSecure = dto.Secure;
+                        cookie.SameSite = ParseSameSite(dto.SameSite);
                         // An expiry already in the past at restore time is pushed out 28 days from
                         // now, so every restored cookie is persistent and unexpired.
                         if (dto.Expires is { } restoreExp && restoreExp > DateTimeOffset.UtcNow)
-                            wv.Expires = restoreExp.UtcDateTime;
+                            cookie.Expires = restoreExp.UtcDateTime;
                         else
-                            wv.Expires = DateTime.UtcNow.AddDays(28);
+                            cookie.Expires = DateTime.UtcNow.AddDays(28);
 
-                        core.CookieManager.AddOrUpdateCookie(wv);
+                        core.CookieManager.AddOrUpdateCookie(cookie);
                         applied++;
                         break;
                     }

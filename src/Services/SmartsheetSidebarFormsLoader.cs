@@ -141,7 +141,7 @@ public static class SmartsheetSidebarFormsLoader
                 for (var attempt = 0; attempt < 5; attempt++)
                 {
                     var raw = await RunDomScrapeAsync(browser.CoreWebView2, ordered, cancellationToken);
-                    CrashLog.Write($"Sidebar forms sheet '{sheet.Name}' #{attempt + 1} :: {Trim(raw)}");
+                    CrashLog.Write($"Sidebar forms sheet '{sheet.Name}' #{attempt + 1} :: {TrimLog(raw)}");
                     var parsed = ParseScrape(raw, ordered);
                     foreach (var f in parsed)
                         found.Add(f);
@@ -207,7 +207,7 @@ public static class SmartsheetSidebarFormsLoader
         for (var attempt = 0; attempt < Math.Max(1, maxAttempts); attempt++)
         {
             var raw = await RunDomScrapeAsync(browser.CoreWebView2, sheets, cancellationToken);
-            CrashLog.Write($"Sidebar forms open-tab #{attempt + 1} :: {Trim(raw)}");
+            CrashLog.Write($"Sidebar forms open-tab #{attempt + 1} :: {TrimLog(raw)}");
             // Each attempt replaces the previous result rather than adding to it.
             found = Dedup(ParseScrape(raw, sheets), sheets);
             if (found.Count > 0)
@@ -255,7 +255,7 @@ public static class SmartsheetSidebarFormsLoader
                 await Task.Delay(100, cancellationToken);
             }
 
-            CrashLog.Write($"Activate form '{formName}' #{attempt + 1} :: {Trim(raw ?? "")}");
+            CrashLog.Write($"Activate form '{formName}' #{attempt + 1} :: {TrimLog(raw ?? "")}");
             // The check looks at the text for the literal JSON.stringify output with no spaces. A
             // change to how the result is serialized would break this match.
             if (raw != null && raw.Contains("\"ok\":true", StringComparison.Ordinal))
@@ -727,25 +727,25 @@ public static class SmartsheetSidebarFormsLoader
             var root = doc.RootElement;
             if (root.TryGetProperty("quoted", out var quoted) && quoted.ValueKind == JsonValueKind.Array)
             {
-                var q = quoted.EnumerateArray().Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s)).Take(40);
-                CrashLog.Write("Sidebar forms quoted :: " + string.Join(" | ", q));
+                var quotedNames = quoted.EnumerateArray().Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s)).Take(40);
+                CrashLog.Write("Sidebar forms quoted :: " + string.Join(" | ", quotedNames));
             }
             if (root.TryGetProperty("tree", out var tree) && tree.ValueKind == JsonValueKind.Array)
             {
-                var tr = tree.EnumerateArray().Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s)).Take(40);
-                CrashLog.Write("Sidebar forms tree :: " + string.Join(" | ", tr));
+                var treeNames = tree.EnumerateArray().Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s)).Take(40);
+                CrashLog.Write("Sidebar forms tree :: " + string.Join(" | ", treeNames));
             }
             if (root.TryGetProperty("clicked", out var clicked) && clicked.ValueKind == JsonValueKind.Array)
             {
-                var cl = clicked.EnumerateArray().Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s));
-                CrashLog.Write("Sidebar forms clicked :: " + string.Join(" | ", cl));
+                var clickedLabels = clicked.EnumerateArray().Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s));
+                CrashLog.Write("Sidebar forms clicked :: " + string.Join(" | ", clickedLabels));
             }
             if (root.TryGetProperty("sample", out var sample) && sample.ValueKind == JsonValueKind.String)
-                CrashLog.Write("Sidebar forms sample :: " + Trim(sample.GetString() ?? ""));
+                CrashLog.Write("Sidebar forms sample :: " + TrimLog(sample.GetString() ?? ""));
             if (root.TryGetProperty("matched", out var matched) && matched.ValueKind == JsonValueKind.Array)
             {
-                var m = matched.EnumerateArray().Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s)).Take(40);
-                CrashLog.Write("Sidebar forms matched :: " + string.Join(" | ", m));
+                var matchedNames = matched.EnumerateArray().Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s)).Take(40);
+                CrashLog.Write("Sidebar forms matched :: " + string.Join(" | ", matchedNames));
             }
             if (root.TryGetProperty("probes", out var probes) && probes.ValueKind == JsonValueKind.Array)
             {
@@ -757,7 +757,7 @@ public static class SmartsheetSidebarFormsLoader
                     var head = p.TryGetProperty("head", out var ph) ? ph.GetString() : "";
                     var err = p.TryGetProperty("error", out var pe) ? pe.GetString() : null;
                     CrashLog.Write(string.IsNullOrEmpty(err)
-                        ? $"Sidebar forms probe {status} {url} len={len} :: {Trim(head ?? "")}"
+                        ? $"Sidebar forms probe {status} {url} len={len} :: {TrimLog(head ?? "")}"
                         : $"Sidebar forms probe {url} :: {err}");
                 }
             }
@@ -960,8 +960,8 @@ public static class SmartsheetSidebarFormsLoader
 
     /// <summary>
     /// The key combines sheet, name and id, compared without case, so the same name under two
-    /// different ids is kept twice. A form named exactly like its linked sheet is dropped. So is an
-    /// entry whose sheet cannot be found, when LinkedSheetId is null.
+    /// different ids is kept twice. A form named exactly like its linked sheet is dropped; one whose
+    /// sheet cannot be found, or whose LinkedSheetId is null, is kept.
     /// </summary>
     private static List<SheetFormInfo> Dedup(
         List<SheetFormInfo> forms,
@@ -1042,7 +1042,7 @@ public static class SmartsheetSidebarFormsLoader
             using var doc = JsonDocument.Parse(raw);
             var ready = doc.RootElement.TryGetProperty("ready", out var r) && r.GetBoolean();
             if (ready)
-                CrashLog.Write("Sidebar forms UI ready :: " + Trim(raw));
+                CrashLog.Write("Sidebar forms UI ready :: " + TrimLog(raw));
             return ready;
         }
         catch
@@ -1220,8 +1220,8 @@ public static class SmartsheetSidebarFormsLoader
             using var reg = cancellationToken.Register(() => tcs.TrySetCanceled(cancellationToken));
             // The 12-second delay caps each navigation, so a page that never raises
             // NavigationCompleted does not stall the loop. The navigation result is not checked;
-            // callers decide readiness by polling the page. Cancellation ends the delay and throws
-            // out of this method.
+            // callers decide readiness by polling the page. Cancellation ends the wait without
+            // throwing.
             await Task.WhenAny(tcs.Task, Task.Delay(12000, cancellationToken));
         }
         finally
@@ -1251,7 +1251,7 @@ public static class SmartsheetSidebarFormsLoader
         }
     }
 
-    private static string Trim(string body)
+    private static string TrimLog(string body)
     {
         if (string.IsNullOrWhiteSpace(body))
             return string.Empty;

@@ -178,13 +178,13 @@ public static class SmartsheetTrashWebLoader
             {
                 try
                 {
-                    var u = e.Request.Uri ?? "";
-                    var m = e.Request.Method ?? "";
-                    if (m == "POST" || m == "PUT"
-                        || u.Contains("undelete", StringComparison.OrdinalIgnoreCase)
-                        || u.Contains("restore", StringComparison.OrdinalIgnoreCase)
-                        || u.Contains("formAction", StringComparison.OrdinalIgnoreCase))
-                        CrashLog.Write("Undelete net " + m + " " + u);
+                    var uri = e.Request.Uri ?? "";
+                    var method = e.Request.Method ?? "";
+                    if (method == "POST" || method == "PUT"
+                        || uri.Contains("undelete", StringComparison.OrdinalIgnoreCase)
+                        || uri.Contains("restore", StringComparison.OrdinalIgnoreCase)
+                        || uri.Contains("formAction", StringComparison.OrdinalIgnoreCase))
+                        CrashLog.Write("Undelete net " + method + " " + uri);
                 }
                 catch { }
             }
@@ -220,7 +220,7 @@ public static class SmartsheetTrashWebLoader
                 for (var attempt = 0; attempt < 3; attempt++)
                 {
                     var ui = await RunAsyncScriptAsync(browser.CoreWebView2, BuildUndeleteScript(item), cancellationToken);
-                    CrashLog.Write($"TrashWebLoader undelete ui #{attempt + 1}: {Trim(ui)}");
+                    CrashLog.Write($"TrashWebLoader undelete ui #{attempt + 1}: {TrimLog(ui)}");
                     if (ScriptSaysOk(ui))
                         return true;
                     await Task.Delay(700, cancellationToken);
@@ -531,7 +531,7 @@ public static class SmartsheetTrashWebLoader
 
             using var reader = new StreamReader(stream, Encoding.UTF8);
             var body = await reader.ReadToEndAsync(cancellationToken);
-            CrashLog.Write($"TrashWebLoader ajax {status} len={body.Length} :: {Trim(body)}");
+            CrashLog.Write($"TrashWebLoader ajax {status} len={body.Length} :: {TrimLog(body)}");
 
             foreach (var item in ParseDeletedContainers(body))
                 sink[item.Id] = item;
@@ -551,7 +551,7 @@ public static class SmartsheetTrashWebLoader
             var body = outerDoc.RootElement.ValueKind == JsonValueKind.String
                 ? outerDoc.RootElement.GetString() ?? ""
                 : scriptResult ?? "";
-            CrashLog.Write($"TrashWebLoader fetch ajax len={body.Length} :: {Trim(body)}");
+            CrashLog.Write($"TrashWebLoader fetch ajax len={body.Length} :: {TrimLog(body)}");
             foreach (var item in ParseDeletedContainers(body))
                 sink[item.Id] = item;
         }
@@ -588,7 +588,7 @@ public static class SmartsheetTrashWebLoader
                 using var doc = JsonDocument.Parse(json);
                 if (doc.RootElement.TryGetProperty("named", out var nm) && nm.GetBoolean())
                 {
-                    CrashLog.Write("TrashWebLoader undelete grid ready :: " + Trim(json));
+                    CrashLog.Write("TrashWebLoader undelete grid ready :: " + TrimLog(json));
                     return;
                 }
             }
@@ -654,16 +654,16 @@ public static class SmartsheetTrashWebLoader
 
                 if (ro.ValueKind == JsonValueKind.Array)
                 {
-                    var mapMiss = 0;
+                    var elementIndex = 0;
                     foreach (var el in ro.EnumerateArray())
                     {
                         if (TryMapDeletedContainer(el, out var item))
                             list.Add(item);
-                        else if (mapMiss < 3)
-                            CrashLog.Write($"TrashWebLoader map-miss[{mapMiss}] keys={DescribeKeys(el)} raw={Trim(el.GetRawText())}");
-                        // mapMiss counts every element, mapped or not, so only misses among the
+                        else if (elementIndex < 3)
+                            CrashLog.Write($"TrashWebLoader map-miss[{elementIndex}] keys={DescribeKeys(el)} raw={TrimLog(el.GetRawText())}");
+                        // elementIndex counts every element, mapped or not, so only misses among the
                         // first three elements are logged.
-                        mapMiss++;
+                        elementIndex++;
                     }
 
                     return Dedup(list.Where(IsValidDeletedItem).ToList());
@@ -766,10 +766,9 @@ public static class SmartsheetTrashWebLoader
             try
             {
                 using var nested = JsonDocument.Parse(raw);
-                JsonElement nestedRoot = nested.RootElement;
                 // Clone keeps the element valid after the nested document is disposed at the end
                 // of this try block.
-                inner = nestedRoot.Clone();
+                inner = nested.RootElement.Clone();
                 wrapper = inner;
                 objectId ??= GetLong(inner, "id")
                              ?? ParseUniqueId(GetString(inner, "uniqueID"));
@@ -1000,15 +999,15 @@ public static class SmartsheetTrashWebLoader
         // Numbers above 10_000_000_000 are read as Unix milliseconds, the rest as seconds. For
         // example, 1700000000 is taken as seconds, while 1700000000000 is over the cutoff and
         // taken as milliseconds.
-        if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var ms))
-            return ms > 10_000_000_000 ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : DateTimeOffset.FromUnixTimeSeconds(ms);
+        if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var unixTime))
+            return unixTime > 10_000_000_000 ? DateTimeOffset.FromUnixTimeMilliseconds(unixTime) : DateTimeOffset.FromUnixTimeSeconds(unixTime);
         return null;
     }
 
     /// <summary>
     /// Caps logged text at 700 characters plus an ellipsis. A null s would throw.
     /// </summary>
-    private static string Trim(string s) => s.Length <= 700 ? s : s[..700] + "…";
+    private static string TrimLog(string s) => s.Length <= 700 ? s : s[..700] + "…";
 
     /// <summary>
     /// These are column headers, navigation labels and boolean words that page scraping can wrongly

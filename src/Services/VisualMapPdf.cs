@@ -81,7 +81,7 @@ namespace SheetExplorer.Services
                    .Append(F(pageWidth - 36)).Append(' ').Append(F(pageHeight - 28)).Append(" l S Q\n");
 
             double y = pageHeight - 48;
-            foreach (var line in new[] {
+            foreach (var (fontName, fontSize, lineText) in new[] {
                 ("Helvetica-Bold", 20, info.Title),
                 ("Helvetica", 11, "Generated " + generated),
                 ("Helvetica", 11, string.IsNullOrWhiteSpace(info.Account) ? "" : "Account  " + info.Account),
@@ -90,12 +90,12 @@ namespace SheetExplorer.Services
             })
             {
                 // Empty lines, such as a blank account, are skipped and take no vertical space.
-                if (string.IsNullOrWhiteSpace(line.Item3)) continue;
-                string font = line.Item1.Contains("Bold", StringComparison.Ordinal) ? "F1" : "F2";
-                content.Append("BT /").Append(font).Append(' ').Append(F(line.Item2)).Append(" Tf 0.12 0.16 0.20 rg ")
-                       .Append(F(36)).Append(' ').Append(F(y)).Append(" Td (").Append(PdfString(line.Item3)).Append(") Tj ET\n");
+                if (string.IsNullOrWhiteSpace(lineText)) continue;
+                string font = fontName.Contains("Bold", StringComparison.Ordinal) ? "F1" : "F2";
+                content.Append("BT /").Append(font).Append(' ').Append(F(fontSize)).Append(" Tf 0.12 0.16 0.20 rg ")
+                       .Append(F(36)).Append(' ').Append(F(y)).Append(" Td (").Append(PdfString(lineText)).Append(") Tj ET\n");
                 // Moves down by font size plus 6 pt of leading.
-                y -= line.Item2 + 6;
+                y -= fontSize + 6;
             }
 
             // Scales the unit-square image XObject to imageWidth x imageHeight at the 36 pt
