@@ -59,8 +59,8 @@ public static class FileKindIcons
 
     private static ImageSource DrawDoc(Color strokeColor, Color fillColor, string letter)
     {
-        var stroke = Brush(strokeColor);
-        var fill = Brush(fillColor);
+        var stroke = ItemTypeIcons.FreezeBrush(strokeColor);
+        var fill = ItemTypeIcons.FreezeBrush(fillColor);
         var pen = new Pen(stroke, 1.5) { LineJoin = PenLineJoin.Round };
         pen.Freeze();
 
@@ -97,13 +97,13 @@ public static class FileKindIcons
             }
         }
 
-        return FreezeKind(group);
+        return ItemTypeIcons.FreezeDrawing(group);
     }
 
     private static ImageSource DrawComment()
     {
-        var stroke = Brush(Color.FromRgb(0x25, 0x63, 0xEB));
-        var fill = Brush(Color.FromRgb(0xDB, 0xEA, 0xFE));
+        var stroke = ItemTypeIcons.FreezeBrush(Color.FromRgb(0x25, 0x63, 0xEB));
+        var fill = ItemTypeIcons.FreezeBrush(Color.FromRgb(0xDB, 0xEA, 0xFE));
         var pen = new Pen(stroke, 1.5) { LineJoin = PenLineJoin.Round };
         pen.Freeze();
 
@@ -120,21 +120,6 @@ public static class FileKindIcons
             dc.DrawGeometry(fill, pen, tail);
         }
 
-        return FreezeKind(group);
-    }
-
-    private static SolidColorBrush Brush(Color color)
-    {
-        var brush = new SolidColorBrush(color);
-        brush.Freeze();
-        return brush;
-    }
-
-    private static ImageSource FreezeKind(DrawingGroup group)
-    {
-        group.Freeze();
-        var image = new DrawingImage(group);
-        image.Freeze();
-        return image;
+        return ItemTypeIcons.FreezeDrawing(group);
     }
 }

@@ -310,7 +310,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             IsLoading = true;
-            var ok = 0;
+            var exported = 0;
             string? singlePath = null;
             for (var i = 0; i < sheets.Count; i++)
             {
@@ -321,7 +321,7 @@ public partial class MainViewModel : ObservableObject
                 var path = MakeUniquePath(Path.Combine(tempRoot, SmartsheetApiClient.SanitizeFileName(sheet.Name) + ".xlsx"));
                 await _api.ExportSheetToExcelAsync(sheet.Id, path);
                 singlePath = path;
-                ok++;
+                exported++;
             }
 
             // The target is removed first because CreateFromDirectory fails if the destination
@@ -342,7 +342,7 @@ public partial class MainViewModel : ObservableObject
                 File.Copy(singlePath, dialog.FileName, overwrite: true);
 
             StatusText = zip
-                ? $"Exported {ok} sheet(s) to zip."
+                ? $"Exported {exported} sheet(s) to zip."
                 : $"Exported “{sheets[0].Name}” to Excel.";
         }
         catch (Exception ex)
@@ -555,7 +555,7 @@ public partial class MainViewModel : ObservableObject
     /// Counts only deletable selected rows, so the selection count shown can differ from the number
     /// that can be exported.
     /// </summary>
-    private List<SheetItem> GetSelectedSheets() =>
+    private List<SheetItem> GetSelectedDeletableSheets() =>
         FilteredSheets.Where(s => s.IsSelected && s.CanDelete).ToList();
 
     /// <summary>
@@ -565,13 +565,13 @@ public partial class MainViewModel : ObservableObject
         FilteredSheets.Where(s => s.IsSelected && (s.IsSheet || s.IsForm)).ToList();
 
     private List<SheetItem> GetOwnedSelectedSheets() =>
-        GetSelectedSheets().Where(s => s.IsOwnerAccess).ToList();
+        GetSelectedDeletableSheets().Where(s => s.IsOwnerAccess).ToList();
 
     public void RefreshSelectionUi() => RefreshSelectionCount();
 
     private void RefreshSelectionCount()
     {
-        SelectedSheetCount = GetSelectedSheets().Count;
+        SelectedSheetCount = GetSelectedDeletableSheets().Count;
         CanExportSheets = CanExportSelectedSheets();
         CanBackupSheets = CanBackupSelectedSheets();
         ExportSelectedSheetsCommand.NotifyCanExecuteChanged();
@@ -785,11 +785,11 @@ public partial class MainViewModel : ObservableObject
 
         // When the workspace list has no match, a loaded item in that location or a sub-path
         // provides the id and access level.
-        var loc = _allSheets.FirstOrDefault(s =>
+        var itemInLocation = _allSheets.FirstOrDefault(s =>
             string.Equals(s.Location, SelectedLocation, StringComparison.OrdinalIgnoreCase) ||
             (s.Location?.StartsWith(SelectedLocation + " /", StringComparison.OrdinalIgnoreCase) ?? false));
-        if (loc?.WorkspaceId is > 0)
-            return new WorkspaceInfo { Id = loc.WorkspaceId.Value, Name = SelectedLocation, AccessLevel = loc.AccessLevel };
+        if (itemInLocation?.WorkspaceId is > 0)
+            return new WorkspaceInfo { Id = itemInLocation.WorkspaceId.Value, Name = SelectedLocation, AccessLevel = itemInLocation.AccessLevel };
         return null;
     }
 }

@@ -124,9 +124,10 @@ namespace SheetExplorer.ViewModels
                     workspaceName = dialog.SelectedWorkspace.Name;
                 }
 
-                // Each package is imported in order. A failure partway stops the loop, and sheets
-                // already imported stay on the service but are not added to _allSheets.
-                var created2 = new List<SheetItem>();
+                // Each package is imported in order. A failure partway stops the loop; sheets
+                // already imported stay on the service and in _allSheets, but the workspace is not
+                // shown.
+                var importedSheets = new List<SheetItem>();
                 var index = 0;
                 foreach (var package in packages)
                 {
@@ -150,14 +151,14 @@ namespace SheetExplorer.ViewModels
                         await _api.AddSheetDiscussionAsync(item.Id, discussion);
 
                     _allSheets.Insert(0, item);
-                    created2.Add(item);
+                    importedSheets.Add(item);
                 }
 
-                ShowWorkspace(workspaceName, created2.FirstOrDefault(), "Sheet");
+                ShowWorkspace(workspaceName, importedSheets.FirstOrDefault(), "Sheet");
                 NavigateHomeRequested?.Invoke(this, EventArgs.Empty);
-                StatusText = created2.Count == 1
-                    ? $"Imported “{created2[0].Name}”."
-                    : $"Imported {created2.Count} sheet(s).";
+                StatusText = importedSheets.Count == 1
+                    ? $"Imported “{importedSheets[0].Name}”."
+                    : $"Imported {importedSheets.Count} sheet(s).";
             }
             catch (Exception ex)
             {
@@ -230,7 +231,7 @@ namespace SheetExplorer.ViewModels
                 foreach (var item in members)
                     _allSheets.RemoveAll(s => s.Id == item.Id);
                 _workspaces.RemoveAll(w => w.Id == workspace.Id);
-                _knownWorkspaces.Remove(workspace.Name);
+                _knownWorkspaceNames.Remove(workspace.Name);
                 // Clearing these lets EnsureTrashPrefetch run again.
                 _trashPrefetched = false; // so the next visit to Deleted Items refreshes
                 _trashPrefetchStarted = false;
@@ -274,7 +275,7 @@ namespace SheetExplorer.ViewModels
         private void RememberWorkspace(string name)
         {
             if (!string.IsNullOrWhiteSpace(name))
-                _knownWorkspaces.Add(name.Trim());
+                _knownWorkspaceNames.Add(name.Trim());
         }
 
         /// <summary>

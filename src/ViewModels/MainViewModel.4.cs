@@ -304,7 +304,7 @@ public partial class MainViewModel : ObservableObject
                 var workspaces = await _api.ListWorkspacesAsync(token);
                 // The workspace caches are cleared only after the fetch succeeds, so a failure
                 // leaves the previous workspaces in place.
-                _knownWorkspaces.Clear();
+                _knownWorkspaceNames.Clear();
                 _workspaces.Clear();
                 foreach (var workspace in workspaces)
                 {

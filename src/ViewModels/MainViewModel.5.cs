@@ -27,7 +27,7 @@ public partial class MainViewModel : ObservableObject
                 var idx = l.IndexOf(" /", StringComparison.Ordinal);
                 return idx > 0 ? l[..idx].Trim() : l;
             })
-            .Concat(_knownWorkspaces)
+            .Concat(_knownWorkspaceNames)
             .Where(l => !string.IsNullOrWhiteSpace(l))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(l => l, StringComparer.OrdinalIgnoreCase)
@@ -138,7 +138,7 @@ public partial class MainViewModel : ObservableObject
         }));
     }
 
-    /// <summary>Include selected forms by showing their hosting sheet (and vice versa).</summary>
+    /// <summary>Include matched forms by showing their hosting sheet (and vice versa).</summary>
     private List<SheetItem> WithLinkedFormPairs(List<SheetItem> matched)
     {
         // Ids may repeat in _allSheets, so the first item for each id wins rather than
@@ -286,8 +286,8 @@ public partial class MainViewModel : ObservableObject
         foreach (var s in visible)
             FilteredSheets.Add(s);
 
-        // Grouping can be deferred while several filters change at once, to avoid rebuilding the
-        // groups each time.
+        // Grouping is deferred while a load holds the visual map, to avoid rebuilding the groups
+        // each time.
         if (!_deferVisualRebuild)
             RebuildVisualGroups();
         RefreshSelectionCount();

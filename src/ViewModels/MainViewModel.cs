@@ -21,7 +21,7 @@ public partial class MainViewModel : ObservableObject
     private bool _trashPrefetchStarted;
     private readonly List<SheetItem> _allSheets = [];
     private readonly List<SheetItem> _trashSheets = [];
-    private readonly HashSet<string> _knownWorkspaces = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _knownWorkspaceNames = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<WorkspaceInfo> _workspaces = [];
     private DispatcherTimer? _autoRefreshTimer;
     /// <summary>
@@ -574,8 +574,8 @@ public partial class MainViewModel : ObservableObject
     private bool CanReplicateSelected()
     {
         if (IsTrashView) return false;
-        var selected = FilteredSheets.Count(s => s.IsSelected);
-        return selected == 1 || (selected == 0 && SelectedSheet != null);
+        var selectedCount = FilteredSheets.Count(s => s.IsSelected);
+        return selectedCount == 1 || (selectedCount == 0 && SelectedSheet != null);
     }
 
     private SheetItem? GetReplicateTarget()
