@@ -378,13 +378,13 @@ public partial class MainWindow : Window
         if (_handlingCheckBoxClick || _handlingSelectAll || _handlingVisualSelect)
             return;
 
-        if (SheetsGrid.SelectedItem is not SheetItem click)
+        if (SheetsGrid.SelectedItem is not SheetItem item)
         {
             UpdateSelectAllBox();
             return;
         }
 
-        SelectOnlyRow(click);
+        SelectOnlyRow(item);
     }
 
     private void SelectOnlyRow(SheetItem item)
@@ -399,14 +399,14 @@ public partial class MainWindow : Window
 
     private void SelectAllBox_OnClick(object sender, RoutedEventArgs e)
     {
-        var workspaces = _viewModel.FilteredSheets.Where(s => s.CanMultiSelect).ToList();
+        var selectable = _viewModel.FilteredSheets.Where(s => s.CanMultiSelect).ToList();
         // Ticks all when none are selectable or any is unticked; clears all only when every
         // selectable row is already ticked.
-        var selectAll = workspaces.Count == 0 || !workspaces.All(s => s.IsSelected);
+        var selectAll = selectable.Count == 0 || !selectable.All(s => s.IsSelected);
         _handlingSelectAll = true;
         try
         {
-            foreach (var sheet in workspaces)
+            foreach (var sheet in selectable)
                 sheet.IsSelected = selectAll;
             _viewModel.RefreshSelectionUi();
         }
@@ -471,7 +471,7 @@ public partial class MainWindow : Window
             // raised by setting SelectedItem above still sees the flag and doesn't run
             // SelectOnlyRow, which would clear every other ticked row.
             _ = Dispatcher.BeginInvoke(
-                () => _ = _handlingCheckBoxClick = false,
+                () => _handlingCheckBoxClick = false,
                 System.Windows.Threading.DispatcherPriority.Input);
         }
 
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
         {
             // Cleared after queued selection events drain, so the null SelectedItem set above
             // doesn't come back through SheetsGrid_OnSelectionChanged.
-            _ = Dispatcher.BeginInvoke(() => _ = _handlingVisualSelect = false, System.Windows.Threading.DispatcherPriority.Input);
+            _ = Dispatcher.BeginInvoke(() => _handlingVisualSelect = false, System.Windows.Threading.DispatcherPriority.Input);
         }
     }
 
@@ -558,7 +558,7 @@ public partial class MainWindow : Window
         {
             // Held until queued input is processed; otherwise the grid's SelectionChanged would
             // call SelectOnlyRow and collapse the multi-selection just toggled on the map.
-            _ = Dispatcher.BeginInvoke(() => _ = _handlingVisualSelect = false, System.Windows.Threading.DispatcherPriority.Input);
+            _ = Dispatcher.BeginInvoke(() => _handlingVisualSelect = false, System.Windows.Threading.DispatcherPriority.Input);
         }
     }
 
@@ -589,7 +589,7 @@ public partial class MainWindow : Window
         {
             // Same deferred reset as the other visual-map handlers, so a band selection of several
             // items survives the grid's SelectionChanged.
-            _ = Dispatcher.BeginInvoke(() => _ = _handlingVisualSelect = false, System.Windows.Threading.DispatcherPriority.Input);
+            _ = Dispatcher.BeginInvoke(() => _handlingVisualSelect = false, System.Windows.Threading.DispatcherPriority.Input);
         }
     }
 
@@ -628,7 +628,7 @@ public partial class MainWindow : Window
             {
                 // Deferred for the same reason: a right-click on an already-selected item must
                 // keep the rest of the multi-selection intact.
-                _ = Dispatcher.BeginInvoke(() => _ = _handlingVisualSelect = false, System.Windows.Threading.DispatcherPriority.Input);
+                _ = Dispatcher.BeginInvoke(() => _handlingVisualSelect = false, System.Windows.Threading.DispatcherPriority.Input);
             }
         }
 
@@ -651,12 +651,11 @@ public partial class MainWindow : Window
 
         // Order of preference: the grid's selection, then the element that raised the menu, then
         // the menu's placement target; with none, only item-independent entries stay visible.
-        var resolved = SheetsGrid.SelectedItem as SheetItem
+        var item = SheetsGrid.SelectedItem as SheetItem
             ?? source?.DataContext as SheetItem
             ?? (SheetsGrid.ContextMenu.PlacementTarget as FrameworkElement)?.DataContext as SheetItem;
-        if (resolved != null)
-            SheetsGrid.SelectedItem = resolved;
-        var item = resolved;
+        if (item != null)
+            SheetsGrid.SelectedItem = item;
         var trash = _viewModel.IsTrashView;
         // Workspace entries are shown only outside the trash view and only when a workspace
         // resolves for the item.
@@ -778,10 +777,10 @@ public partial class MainWindow : Window
             IReadOnlyList<SheetFormInfo> found;
             // An item already open in an app tab is scraped from that live view instead of loading
             // it again in the hidden FormsWebView.
-            if (_openBrowsers.TryGetValue(item.Id, out var openTab) && openTab.CoreWebView2 != null)
+            if (_openBrowsers.TryGetValue(item.Id, out var openBrowser) && openBrowser.CoreWebView2 != null)
             {
                 found = await SmartsheetSidebarFormsLoader.ScrapeOpenViewAsync(
-                    openTab,
+                    openBrowser,
                     [item],
                     progress.Token,
                     maxAttempts: 12);

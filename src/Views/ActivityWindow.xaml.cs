@@ -88,16 +88,16 @@ public partial class ActivityWindow : Window
             // shown.
             try
             {
-                IReadOnlyList<ActivityEntry> portal;
+                IReadOnlyList<ActivityEntry> webEntries;
                 if (_webLoader != null)
                 {
-                    portal = await _webLoader(_item, from, to, CancellationToken.None);
-                    combined.AddRange(portal);
+                    webEntries = await _webLoader(_item, from, to, CancellationToken.None);
+                    combined.AddRange(webEntries);
                 }
                 else
                 {
-                    portal = await SmartsheetActivityWebLoader.TryLoadFromSessionAsync(_item, from, to);
-                    combined.AddRange(portal);
+                    webEntries = await SmartsheetActivityWebLoader.TryLoadFromSessionAsync(_item, from, to);
+                    combined.AddRange(webEntries);
                 }
             }
             catch (Exception webEx)

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using SheetExplorer.Models;
 using SheetExplorer.Services;
-using WpfImages = System.Windows.Media.Imaging;
 
 namespace SheetExplorer.Views;
 
@@ -148,18 +147,18 @@ public partial class ImportWindow : Window
     private void SizeLocationCombo()
     {
         var typeface = new Typeface(WorkspaceBox.FontFamily, WorkspaceBox.FontStyle, WorkspaceBox.FontWeight, WorkspaceBox.FontStretch);
-        double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        double maxText = 160;
+        double pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        double maxTextWidth = 160;
         foreach (var item in _locationItems)
         {
-            var ft = new FormattedText(item.ToString() ?? string.Empty, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, typeface, 13, Brushes.Black, dpi);
-            maxText = System.Math.Max(maxText, ft.Width);
+            var ft = new FormattedText(item.ToString() ?? string.Empty, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, typeface, 13, Brushes.Black, pixelsPerDip);
+            maxTextWidth = System.Math.Max(maxTextWidth, ft.Width);
         }
         // The text width is floored at 160, and 48 is added for the drop-down arrow and padding.
         // The result is clamped to 220–520; for example, a longest item of 300 gives 348, and one
         // of 600 gives 520. The widths are measured at a fixed size of 13, not at the combo's own
         // font size.
-        double width = System.Math.Clamp(maxText + 48, 220, 520);
+        double width = System.Math.Clamp(maxTextWidth + 48, 220, 520);
         WorkspaceBox.Width = width;
         // The name box gets the same width so the two fields line up.
         if (NewWorkspaceNameBox != null)

@@ -440,10 +440,10 @@ public partial class VisualMapView : UserControl
         {
             // Saved positions always win. Only unsaved nodes take computed slots, so one new
             // workspace fills in without moving the others.
-            if (VisualMapLayoutStore.TryGet(owner.Key, out var op))
+            if (VisualMapLayoutStore.TryGet(owner.Key, out var ownerPos))
             {
-                owner.X = op.X;
-                owner.Y = op.Y;
+                owner.X = ownerPos.X;
+                owner.Y = ownerPos.Y;
             }
             else
             {
@@ -457,10 +457,10 @@ public partial class VisualMapView : UserControl
 
             foreach (var ws in _nodes.Where(n => n.ParentKey == owner.Key))
             {
-                if (VisualMapLayoutStore.TryGet(ws.Key, out var wp))
+                if (VisualMapLayoutStore.TryGet(ws.Key, out var workspacePos))
                 {
-                    ws.X = wp.X;
-                    ws.Y = wp.Y;
+                    ws.X = workspacePos.X;
+                    ws.Y = workspacePos.Y;
                 }
                 else
                 {
@@ -655,7 +655,7 @@ public partial class VisualMapView : UserControl
     /// </summary>
     private void RedrawConnectors()
     {
-        // Remove only our connector paths (Path drawn behind nodes). Do not wipe node XAML.
+        // Removes only connector paths; node elements are kept.
         for (int i = MapCanvas.Children.Count - 1; i >= 0; i--)
         {
             if (MapCanvas.Children[i] is Path p && p.Tag is string tag && tag == "connector")
@@ -1037,8 +1037,8 @@ public partial class VisualMapView : UserControl
     /// </summary>
     private void EndRubberband(bool commit)
     {
-        var canvasSpace = Mouse.GetPosition(MarqueeHost);
-        var hostRect = RectFromPoints(_rubberStart, canvasSpace);
+        var releasePoint = Mouse.GetPosition(MarqueeHost);
+        var hostRect = RectFromPoints(_rubberStart, releasePoint);
         _rubberbanding = false;
         MarqueeRect.Visibility = Visibility.Collapsed;
         Cursor = Cursors.Arrow;
@@ -1233,8 +1233,8 @@ public partial class VisualMapView : UserControl
         };
         share.Content = shareIcon;
         // Hide in Trash — sharing isn't available for deleted items.
-        var share_main = Window.GetWindow(this)?.DataContext as MainViewModel;
-        if (share_main is { IsTrashView: true })
+        var mainViewModel = Window.GetWindow(this)?.DataContext as MainViewModel;
+        if (mainViewModel is { IsTrashView: true })
             share.Visibility = Visibility.Collapsed;
         share.Click += (_, e) =>
         {
@@ -1349,8 +1349,8 @@ public partial class VisualMapView : UserControl
     /// <summary>Compact icon row for item cards — only badges supported by Smartsheet data.</summary>
     private FrameworkElement BuildIndicatorRow(SheetItem item)
     {
-        var tertiary = (Brush)FindResource("MutedForegroundBrush");
-        var cvt = new BoolToVisibilityConverter();
+        var mutedBrush = (Brush)FindResource("MutedForegroundBrush");
+        var visibilityConverter = new BoolToVisibilityConverter();
 
         var row = new StackPanel
         {
@@ -1359,13 +1359,13 @@ public partial class VisualMapView : UserControl
         };
         row.Children.Add(BindIndicator(item, nameof(SheetItem.HasAttachments), "Has attachments",
             TryGeometry("PaperclipGeometry", "M16.5,6V17.5A4,4 0 0,1 12.5,21.5A4,4 0 0,1 8.5,17.5V5A2.5,2.5 0 0,1 11,2.5A2.5,2.5 0 0,1 13.5,5V15.5A1,1 0 0,1 12.5,16.5A1,1 0 0,1 11.5,15.5V6H10V15.5A2.5,2.5 0 0,0 12.5,18A2.5,2.5 0 0,0 15,15.5V5A4,4 0 0,0 11,1A4,4 0 0,0 7,5V17.5A5.5,5.5 0 0,0 12.5,23A5.5,5.5 0 0,0 18,17.5V6H16.5Z"),
-            tertiary, cvt));
+            mutedBrush, visibilityConverter));
         row.Children.Add(BindIndicator(item, nameof(SheetItem.HasConversations), "Has conversations",
             TryGeometry("ConversationGeometry", "M9,22A1,1 0 0,1 8,21V18H4A2,2 0 0,1 2,16V4C2,2.89 2.9,2 4,2H20A2,2 0 0,1 22,4V16A2,2 0 0,1 20,18H13.9L10.2,21.71C10,21.9 9.75,22 9.5,22H9Z"),
-            tertiary, cvt));
+            mutedBrush, visibilityConverter));
         row.Children.Add(BindIndicator(item, nameof(SheetItem.HasWorkflows), "Has automations/workflows",
             TryGeometry("WorkflowGeometry", "M7,2V13H10V22L17,10H13L17,2H7Z"),
-            tertiary, cvt));
+            mutedBrush, visibilityConverter));
 
         return row;
     }
@@ -1491,7 +1491,6 @@ public partial class VisualMapView : UserControl
     private void SetZoom(double zoom)
     {
         double oldScale = Math.Max(0.15, ZoomTransform.ScaleX);
-        double scale = oldScale;
         double padX = _worldPadX;
         double padY = _worldPadY;
 
@@ -1505,7 +1504,7 @@ public partial class VisualMapView : UserControl
             // Screen center to world coordinates: divide by the old scale, then remove the pad.
             // For example, with scroll 400, viewport 800 and zoom 0.5, (400 + 400)/0.5 − 420 =
             // 1180.
-            anchorWorld = new Point(centerX / scale - padX, centerY / scale - padY);
+            anchorWorld = new Point(centerX / oldScale - padX, centerY / oldScale - padY);
         }
 
         // The layout store may clamp the value, so the transform is read back from the store
@@ -1670,8 +1669,6 @@ public partial class VisualMapView : UserControl
 
     private void VisualMap_OnPreviewDragLeave(object sender, DragEventArgs e)
     {
-        // Clear when the pointer actually leaves the map area, not on every
-        // transition between overlapping child canvases.
         var pos = e.GetPosition(this);
         // DragLeave also fires when moving between child elements, so only a position outside this
         // control's bounds counts as leaving.

@@ -34,18 +34,10 @@ public sealed class WebViewLoginBrowser : ILoginBrowser
             return;
         }
 
-        LoginWindow? window = null;
-        EventHandler<Uri>? completed = null;
-        EventHandler<Exception>? failed = null;
-        EventHandler? cancelled = null;
-
-        window = new LoginWindow(authorizeUrl, redirectUri);
-        completed = (_, uri) => tcs.TrySetResult(uri);
-        failed = (_, ex) => tcs.TrySetException(ex);
-        cancelled = (_, _) => tcs.TrySetException(new OperationCanceledException("Sign-in was cancelled."));
-        window.Completed += completed;
-        window.Failed += failed;
-        window.Cancelled += cancelled;
+        var window = new LoginWindow(authorizeUrl, redirectUri);
+        window.Completed += (_, uri) => tcs.TrySetResult(uri);
+        window.Failed += (_, ex) => tcs.TrySetException(ex);
+        window.Cancelled += (_, _) => tcs.TrySetException(new OperationCanceledException("Sign-in was cancelled."));
 
         // Cancelling faults the wait at once and closes the window through its dispatcher, because
         // the callback may run on a thread other than the UI thread.
